@@ -115,7 +115,7 @@ internal static class ArenaSupportEnemyPatch {
                 case EnemyType.Minotaur: case EnemyType.Leviathan: case EnemyType.Gutterman:
                 case EnemyType.Guttertank: case EnemyType.Ferryman: case EnemyType.Idol:
                 case EnemyType.Stray: case EnemyType.Schism: case EnemyType.Soldier:
-                case EnemyType.V2: case EnemyType.SwordsMachine: return true;
+                case EnemyType.V2: case EnemyType.Swordsmachine: return true;
             }
         return false;
     }

@@ -147,7 +147,7 @@ public sealed class Plugin : BaseUnityPlugin
         UltraMisery.LevelOverrides.Integration.Shutdown();
         RestoreGlobalBuffFlags();
         HealthbarsCompatibility.Uninstall(harmony);
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
     }
 
     /// <summary>

@@ -20,11 +20,11 @@ namespace UltraMisery
 
     internal static class WeaponPatchReflection
     {
-        internal static MethodInfo Method(Type type, string name, Type[] arguments = null)
+        internal static MethodInfo Method(Type type, string name, params Type[] arguments)
         {
             // Without argument types the name must be unique, as Single throws on overloads as
             // well as on absence.
-            var method = arguments is null
+            var method = arguments is null || arguments.Length == 0
                 ? type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Single(m => m.Name == name)
                 : type.GetMethod(
                     name,
