@@ -32,7 +32,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
         private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        private readonly Dictionary<string, int> ints = new Dictionary<string, int>();
         private AnimatorStateInfo current;
 
         public float speed { get; set; } = 1f;
@@ -54,8 +53,6 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => bools[name] = value;
         public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public int GetInteger(string name) => ints.TryGetValue(name, out int value) ? value : 0;
-        public void SetInteger(string name, int value) => ints[name] = value;
         public void SetTrigger(string name) => bools[name] = true;
         public void ResetTrigger(string name) => bools[name] = false;
 
@@ -78,8 +75,6 @@ namespace UnityEngine
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => current;
         public bool IsInTransition(int layerIndex) => false;
-        public void Rebind() { }
-        public void Update(float deltaTime) { }
     }
 
     public class AudioClip : Object
@@ -91,15 +86,9 @@ namespace UnityEngine
     {
         public AudioClip clip { get; set; }
         public bool isPlaying { get; private set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool playOnAwake { get; set; } = true;
 
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip) { }
     }
 
     public class Mesh : Object
@@ -123,12 +112,6 @@ namespace UnityEngine
             }
         }
 
-        public int[] GetTriangles(int submesh) => triangles;
-    }
-
-    public class Material : Object
-    {
-        public Color color { get; set; } = Color.white;
     }
 
     public sealed class MaterialPropertyBlock
@@ -137,7 +120,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => floats[name] = value;
         public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
-        public void Clear() => floats.Clear();
     }
 
     public static class Shader
@@ -145,7 +127,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, float> Globals = new Dictionary<string, float>();
 
         public static void SetGlobalFloat(string name, float value) => Globals[name] = value;
-        public static float GetGlobalFloat(string name) => Globals.TryGetValue(name, out float value) ? value : 0f;
     }
 
     public class Renderer : Component
@@ -153,10 +134,7 @@ namespace UnityEngine
         private readonly Dictionary<string, float> properties = new Dictionary<string, float>();
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public bool isPartOfStaticBatch { get; set; }
-        public Material sharedMaterial { get; set; }
-        public Material material { get; set; }
 
         /// <summary>The world bounds of the rendered mesh (scaled, without rotation), or a point at the transform.</summary>
         public virtual Bounds bounds
@@ -190,8 +168,6 @@ namespace UnityEngine
         }
     }
 
-    public class MeshRenderer : Renderer { }
-
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
@@ -219,7 +195,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public class ParticleSystemRenderer : Renderer { }
@@ -243,7 +218,6 @@ namespace UnityEngine
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying = false;
-        public void Clear() { }
 
         public struct MainModule
         {
@@ -257,13 +231,6 @@ namespace UnityEngine
                 set => system.loopValue = value;
             }
         }
-    }
-
-    public class Light : Behaviour
-    {
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
     }
 
     public class Camera : Behaviour
@@ -319,8 +286,4 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
     }
 
-    public static class Application
-    {
-        public static bool isPlaying => true;
-    }
 }

@@ -46,10 +46,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) => seconds = time;
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
     public static class EngineLoop
     {
         internal static readonly HashSet<Component> Awoken = new HashSet<Component>(ReferenceEqualityComparer.Instance);

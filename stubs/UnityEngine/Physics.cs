@@ -14,14 +14,6 @@ namespace UnityEngine
         Collide
     }
 
-    public enum ForceMode
-    {
-        Force,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5
-    }
-
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
@@ -34,7 +26,6 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -62,31 +53,11 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 scale = transform.lossyScale;
-                float r = radius * Math.Max(Math.Abs(scale.x), Math.Max(Math.Abs(scale.y), Math.Abs(scale.z)));
-                return new Bounds(transform.TransformPoint(center), Vector3.one * (2f * r));
-            }
-        }
-    }
-
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
 
         public Vector3 position
         {
@@ -100,13 +71,7 @@ namespace UnityEngine
             set => transform.rotation = value;
         }
 
-        public void MovePosition(Vector3 position) => transform.position = position;
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (!isKinematic && (mode == ForceMode.Impulse || mode == ForceMode.VelocityChange))
-                velocity += mode == ForceMode.Impulse ? force / Math.Max(mass, 1e-4f) : force;
-        }
     }
 
     public struct RaycastHit

@@ -133,19 +133,9 @@ namespace UnityEngine.UI
         public float fillAmount { get; set; } = 1f;
     }
 
-    public class Text : MaskableGraphic
-    {
-        public string text { get; set; } = "";
-    }
-
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
-    }
-
-    public class Button : Selectable
-    {
-        public Events.UnityEvent onClick { get; set; } = new Events.UnityEvent();
     }
 
     public class Dropdown : Selectable
@@ -166,15 +156,6 @@ namespace UnityEngine.UI
     }
 
     public class LayoutGroup : UIBehaviour { }
-
-    public class HorizontalOrVerticalLayoutGroup : LayoutGroup
-    {
-        public float spacing { get; set; }
-    }
-
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public static class LayoutRebuilder
     {
@@ -197,7 +178,6 @@ namespace TMPro
         public string text { get; set; } = "";
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
 }
 
 namespace UnityEngine.InputSystem.Controls
