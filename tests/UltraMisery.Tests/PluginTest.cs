@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Logging;
+using UltraMisery.Example;
+using ULTRAKILL.Cheats;
+using UnityEngine;
+using Xunit;
+
+namespace UltraMisery.Tests
+{
+    /// <summary>
+    /// Base of the tests that run jobs through the started plug-in: each test begins in a freshly
+    /// loaded scene with the mode off and the cheats off, and records the plug-in's log.
+    /// </summary>
+    [Collection(PluginCollection.Name)]
+    public abstract class PluginTest : IDisposable
+    {
+        protected readonly List<string> Log = new List<string>();
+
+        protected PluginTest(PluginFixture fixture)
+        {
+            Fixture = fixture;
+            UltraMiseryState.SetSelected(false);
+            SetCheats(false);
+            Host.LoadScene("Test Scene");
+            Plugin.Log.LogEvent += Record;
+        }
+
+        protected PluginFixture Fixture { get; }
+
+        private void Record(object sender, LogEventArgs e) => Log.Add(e.Data?.ToString());
+
+        /// <summary>Selects or deselects the mode the way the difficulty button does.</summary>
+        protected static void Select(bool selected) => UltraMiseryState.SetSelected(selected);
+
+        /// <summary>The cheat menu's flags: cheats on and "enemies hate enemies" active, or both off.</summary>
+        protected static void SetCheats(bool enemiesHateEnemies)
+        {
+            if (!CheatsController.Instance)
+                CheatsController.Instance = new GameObject("Cheats").AddComponent<CheatsController>();
+            CheatsController.Instance.cheatsEnabled = enemiesHateEnemies;
+            EnemiesHateEnemies.Active = enemiesHateEnemies;
+            BlindEnemies.Blind = false;
+        }
+
+        protected static void Frames(int count = 1) => Host.RunFrames(count);
+
+        protected static void RunFor(float seconds) => Host.RunFor(seconds);
+
+        /// <summary>A live enemy of the given type: EnemyIdentifier, the Enemy body, a collider and the type's own script.</summary>
+        protected static EnemyIdentifier Enemy(EnemyType type, Vector3 position, params Type[] scripts)
+        {
+            var go = new GameObject(type.ToString());
+            go.transform.position = position;
+            go.AddComponent<BoxCollider>();
+            foreach (Type script in scripts)
+                go.AddComponent(script);
+            var enemy = go.AddComponent<Enemy>();
+            EnemyIdentifier eid = go.AddComponent<EnemyIdentifier>();
+            eid.enemyType = type;
+            eid.health = enemy.health = 10f;
+            return eid;
+        }
+
+        public virtual void Dispose()
+        {
+            Plugin.Log.LogEvent -= Record;
+            UltraMiseryState.SetSelected(false);
+            SetCheats(false);
+        }
+    }
+}
