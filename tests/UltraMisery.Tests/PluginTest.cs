@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
 using BepInEx.Logging;
 using UltraMisery.Example;
 using ULTRAKILL.Cheats;
@@ -16,6 +18,7 @@ namespace UltraMisery.Tests
     public abstract class PluginTest : IDisposable
     {
         protected readonly List<string> Log = new List<string>();
+        private readonly Harmony spies = new Harmony("UltraMisery.Tests.spy");
 
         protected PluginTest(PluginFixture fixture)
         {
@@ -43,6 +46,18 @@ namespace UltraMisery.Tests
             BlindEnemies.Blind = false;
         }
 
+        /// <summary>
+        /// Watches a plain stand-in method: the test's own static prefix/postfix (found by name on the
+        /// test class) runs after the plug-in's patches, so it sees the arguments the method receives;
+        /// a postfix may take bool __runOriginal to see whether the plug-in skipped the method.
+        /// </summary>
+        protected void Spy(MethodBase original, string prefix = null, string postfix = null)
+        {
+            HarmonyMethod Patch(string name) =>
+                name == null ? null : new HarmonyMethod(AccessTools.Method(GetType(), name)) { priority = Priority.Last };
+            spies.Patch(original, prefix: Patch(prefix), postfix: Patch(postfix));
+        }
+
         protected static void Frames(int count = 1) => Host.RunFrames(count);
 
         protected static void RunFor(float seconds) => Host.RunFor(seconds);
@@ -65,6 +80,7 @@ namespace UltraMisery.Tests
         public virtual void Dispose()
         {
             Plugin.Log.LogEvent -= Record;
+            spies.UnpatchAll(spies.Id);
             UltraMiseryState.SetSelected(false);
             SetCheats(false);
         }
