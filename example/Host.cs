@@ -49,6 +49,10 @@ namespace UltraMisery.Example
         /// <summary>Loads a scene as the game does; sceneLoaded fires.</summary>
         public static void LoadScene(string name, LoadSceneMode mode = LoadSceneMode.Single) => SceneManager.LoadScene(name, mode);
 
+        /// <summary>Loads a scene as the game does, its objects built by content first; sceneLoaded fires.</summary>
+        public static void LoadScene(string name, Action content, LoadSceneMode mode = LoadSceneMode.Single) =>
+            EngineLoop.LoadScene(name, mode, content);
+
         public static void RunFrames(int count, float deltaTime = FrameTime)
         {
             for (int i = 0; i < count; i++)

@@ -234,7 +234,7 @@ namespace UltraMisery
         }
 
         internal static bool ProtectedOwnerType(EnemyType type) =>
-            type == EnemyType.Centaur || type == EnemyType.Gabriel2 || type == EnemyType.Gutterman;
+            type == EnemyType.Centaur || type == EnemyType.Gabriel2 || type == EnemyType.Guttertank;
     }
 
     [HarmonyPatch(typeof(Grenade), nameof(Grenade.PlayerRideStart))]

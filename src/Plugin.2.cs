@@ -98,6 +98,7 @@ public sealed class Plugin : BaseUnityPlugin
             // Set every frame because other code may clear them.
             OptionsManager.forceSand = true;
             OptionsManager.forceRadiance = true;
+            AllEnemiesEnrageBridge.TrySetForceEnrage(true);
             // Full enemy scans are throttled to every half second of unscaled time, so they
             // continue while the game is paused.
             if (Time.unscaledTime >= nextEnemySweep)

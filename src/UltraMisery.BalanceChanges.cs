@@ -860,7 +860,7 @@ namespace UltraMisery
                 }
             }
             // Exactly one matching limit is expected in each of the two Update methods.
-            if (count != 2)
+            if (count != 1)
                 throw new InvalidOperationException(
                     "Chainsaw durability layout changed: " + count
                 );

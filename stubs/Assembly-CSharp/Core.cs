@@ -93,17 +93,26 @@ public enum FlameSource { Streetcleaner }
 
 public static class LayerMaskDefaults
 {
-    public static LayerMask Get(LMD lmd) => default;
+    // What the run registered for each default, else no layers.
+    public static readonly Dictionary<LMD, LayerMask> Masks = new Dictionary<LMD, LayerMask>();
+
+    public static LayerMask Get(LMD lmd) => Masks.TryGetValue(lmd, out LayerMask mask) ? mask : default;
 }
 
 public class AssetHelper
 {
-    public static GameObject LoadPrefab(string address) => default;
+    // What the run registered for each address, else null.
+    public static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
+
+    public static GameObject LoadPrefab(string address) => Prefabs.TryGetValue(address, out GameObject prefab) ? prefab : null;
 }
 
 public static class RigidbodyExtensions
 {
-    public static Vector3 GetGravityDirection(this Rigidbody rb) => default;
+    // What the run set as the direction of gravity; the game's own points down.
+    public static Vector3 GravityDirection = Vector3.down;
+
+    public static Vector3 GetGravityDirection(this Rigidbody rb) => GravityDirection;
 }
 
 public class SceneHelper : MonoSingleton<SceneHelper>
@@ -135,8 +144,10 @@ public class GameStateManager : MonoSingleton<GameStateManager>
 public class DefaultReferenceManager : MonoSingleton<DefaultReferenceManager>
 {
     public GameObject enrageEffect;
+    // What the run registered for each type, else null.
+    public Dictionary<EnemyType, GameObject> enemyPrefabs = new Dictionary<EnemyType, GameObject>();
 
-    public GameObject GetEnemyPrefab(EnemyType type) => default;
+    public GameObject GetEnemyPrefab(EnemyType type) => enemyPrefabs.TryGetValue(type, out GameObject prefab) ? prefab : null;
 }
 
 public class ObjectTracker : MonoSingleton<ObjectTracker>

@@ -88,8 +88,20 @@ public class EnemyTarget
     public bool isEnemy;
     public bool isValid;
 
-    public EnemyTarget(Transform trackedTransform) { this.trackedTransform = trackedTransform; }
-    public EnemyTarget(EnemyIdentifier enemyIdentifier) { this.enemyIdentifier = enemyIdentifier; }
+    // As the game's constructors do, a new target records what it tracks: its transform and the enemy on it.
+    public EnemyTarget(Transform trackedTransform)
+    {
+        this.trackedTransform = trackedTransform;
+        enemyIdentifier = trackedTransform ? trackedTransform.GetComponent<EnemyIdentifier>() : null;
+        isEnemy = enemyIdentifier;
+        isValid = trackedTransform;
+    }
+
+    public EnemyTarget(EnemyIdentifier enemyIdentifier) : this(enemyIdentifier ? enemyIdentifier.transform : null)
+    {
+        this.enemyIdentifier = enemyIdentifier;
+        isEnemy = enemyIdentifier;
+    }
 
     public Vector3 position { get; set; }
     public Vector3 headPosition { get; set; }

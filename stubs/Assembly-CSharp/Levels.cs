@@ -3,8 +3,11 @@ using UnityEngine;
 
 public class Arena : MonoBehaviour
 {
+    // What the run set as this arena's waves.
+    public ActivateNextWave[] waves;
+
     private void Awake() { }
-    public ActivateNextWave[] GetWaves() => default;
+    public ActivateNextWave[] GetWaves() => waves;
 }
 
 public class ActivateArena : MonoBehaviour

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine.dll): the player loop, Time, coroutines, Invoke and
-// Debug. EngineLoop.RunFrame is the one public call the host (example/ and the tests) uses to run
-// a frame; everything else here is the engine's own API.
+// Debug. EngineLoop.RunFrame and EngineLoop.LoadScene are the public calls the host (example/ and
+// the tests) uses to run a frame and to load a scene with objects; everything else here is the
+// engine's own API.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -54,6 +55,10 @@ namespace UnityEngine
         private static readonly List<(MonoBehaviour owner, string method, float due, float repeat)> Invokes =
             new List<(MonoBehaviour, string, float, float)>();
         private static readonly List<(Object target, float due)> DestroyQueue = new List<(Object, float)>();
+
+        /// <summary>The host's scene load: content builds the scene's objects before sceneLoaded fires.</summary>
+        public static void LoadScene(string sceneName, SceneManagement.LoadSceneMode mode, Action content) =>
+            SceneManagement.SceneManager.Load(sceneName, mode, content);
 
         /// <summary>Runs one frame: Start, FixedUpdate, Update, Invoke, coroutines, LateUpdate, then the due Destroy calls.</summary>
         public static void RunFrame(float deltaTime)

@@ -73,14 +73,23 @@ namespace UnityEngine.SceneManagement
             new Scene(Loaded.FirstOrDefault(h => Names[h] == name && h != dontDestroyOnLoad.handle));
 
         /// <summary>Loads an empty scene of that name: Single unloads every other scene and its objects first.</summary>
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode, null);
+
+        /// <summary>
+        /// Loads a scene whose objects the host's content call builds (with that scene active) before
+        /// sceneLoaded fires, as a loaded Unity scene's objects are awake by then.
+        /// </summary>
+        internal static void Load(string sceneName, LoadSceneMode mode, Action content)
         {
             if (mode == LoadSceneMode.Single)
                 foreach (int handle in Loaded.Where(h => h != dontDestroyOnLoad.handle).ToArray())
                     UnloadScene(new Scene(handle));
             Scene scene = Create(sceneName);
-            if (mode == LoadSceneMode.Single)
-                active = scene;
+            Scene previous = active;
+            active = scene;
+            content?.Invoke();
+            if (mode != LoadSceneMode.Single)
+                active = previous;
             sceneLoaded?.Invoke(scene, mode);
         }
 

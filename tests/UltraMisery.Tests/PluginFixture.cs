@@ -30,8 +30,28 @@ namespace UltraMisery.Tests
             StartLog = captured.ToString();
         }
 
-        public UltraMisery.Plugin Plugin { get; }
+        public UltraMisery.Plugin Plugin { get; private set; }
         public string StartLog { get; }
+
+        /// <summary>
+        /// Destroys the running plug-in (its OnDestroy runs), lets whileStopped act, then starts it
+        /// again and keeps the new instance; the console output meanwhile is dropped.
+        /// </summary>
+        public void Restart(Action whileStopped = null)
+        {
+            TextWriter console = Console.Out;
+            Console.SetOut(TextWriter.Null);
+            try
+            {
+                Host.Unload(Plugin);
+                whileStopped?.Invoke();
+                Plugin = Host.Load<UltraMisery.Plugin>();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
     }
 
     [CollectionDefinition(Name)]

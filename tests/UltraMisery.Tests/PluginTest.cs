@@ -49,13 +49,21 @@ namespace UltraMisery.Tests
         /// <summary>
         /// Watches a plain stand-in method: the test's own static prefix/postfix (found by name on the
         /// test class) runs after the plug-in's patches, so it sees the arguments the method receives;
-        /// a postfix may take bool __runOriginal to see whether the plug-in skipped the method.
+        /// a postfix may take bool __runOriginal to see whether the plug-in skipped the method. Another
+        /// priority (e.g. Priority.First) runs the test's patch before the plug-in's.
         /// </summary>
-        protected void Spy(MethodBase original, string prefix = null, string postfix = null)
+        protected void Spy(MethodBase original, string prefix = null, string postfix = null, int priority = Priority.Last)
         {
             HarmonyMethod Patch(string name) =>
-                name == null ? null : new HarmonyMethod(AccessTools.Method(GetType(), name)) { priority = Priority.Last };
+                name == null ? null : new HarmonyMethod(AccessTools.Method(GetType(), name)) { priority = priority };
             spies.Patch(original, prefix: Patch(prefix), postfix: Patch(postfix));
+        }
+
+        /// <summary>Restarts the plug-in (see PluginFixture.Restart) and keeps recording the new instance's log.</summary>
+        protected void Restart(Action whileStopped = null)
+        {
+            Fixture.Restart(whileStopped);
+            Plugin.Log.LogEvent += Record;
         }
 
         protected static void Frames(int count = 1) => Host.RunFrames(count);
