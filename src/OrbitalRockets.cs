@@ -235,10 +235,12 @@ internal static class RequiredSecretBosses
             // Every captured boss must be dead, and each type must also reach the level's required
             // count; a level where fewer bosses were captured than required fails.
             if (!record.Defeated) return false;
-            defeatedByType.TryGetValue(record.Type, out var count);
-            defeatedByType[record.Type] = count + 1;
+            // Either rodent counts as the one 1-2 rodent.
+            var type = record.Type == EnemyType.VeryCancerousRodent ? EnemyType.CancerousRodent : record.Type;
+            defeatedByType.TryGetValue(type, out var count);
+            defeatedByType[type] = count + 1;
         }
-        var types = new[] { EnemyType.CancerousRodent, EnemyType.VeryCancerousRodent, EnemyType.Swordsmachine, EnemyType.Mandalore, EnemyType.BigJohnator, EnemyType.FleshPrison };
+        var types = new[] { EnemyType.CancerousRodent, EnemyType.Swordsmachine, EnemyType.Mandalore, EnemyType.BigJohnator, EnemyType.FleshPrison };
         foreach (var type in types)
         {
             defeatedByType.TryGetValue(type, out var count);

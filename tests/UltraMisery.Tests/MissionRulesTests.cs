@@ -203,6 +203,20 @@ namespace UltraMisery.Tests
         }
 
         [Fact]
+        public void EitherRodentMeetsTheOneTwoRequirement()
+        {
+            Select(true);
+            EnemyIdentifier rodent = null;
+            Level("Level 1-2", () => rodent = Enemy(EnemyType.VeryCancerousRodent, Vector3.zero));
+            StatsManager stats = Stats(out _);
+            rodent.dead = true;
+            rodent.ProcessDeath();
+            stats.rankScore = 12;
+            stats.GetFinalRank();
+            Assert.Equal(12, stats.rankScore);
+        }
+
+        [Fact]
         public void LeavingTheBoundsCostsTheTopRank()
         {
             Select(true);
