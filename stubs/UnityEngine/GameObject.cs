@@ -116,6 +116,13 @@ namespace UnityEngine
                 return;
             if (activeInHierarchy && component is Behaviour b && b.enabled)
                 Messages.Send(component, "OnDisable");
+            Retire(component);
+            components.Remove(component);
+        }
+
+        /// <summary>OnDestroy (for an awoken component), then its coroutines and invokes stop.</summary>
+        private static void Retire(Component component)
+        {
             if (EngineLoop.Awoken.Contains(component))
                 Messages.Send(component, "OnDestroy");
             if (component is MonoBehaviour mb)
@@ -124,7 +131,6 @@ namespace UnityEngine
                 EngineLoop.CancelInvoke(mb, null);
             }
             component.destroyed = true;
-            components.Remove(component);
         }
 
         internal void DestroyHierarchy()
@@ -134,26 +140,12 @@ namespace UnityEngine
             foreach (Transform child in transform.children.ToArray())
                 child.gameObject.DestroyHierarchy();
             bool active = activeInHierarchy;
-            foreach (Component component in components.ToArray())
-            {
-                if (component is Transform)
-                    continue;
+            Component[] own = components.Where(c => !(c is Transform)).ToArray();
+            foreach (Component component in own)
                 if (active && component is Behaviour b && b.enabled)
                     Messages.Send(component, "OnDisable");
-            }
-            foreach (Component component in components.ToArray())
-            {
-                if (component is Transform)
-                    continue;
-                if (EngineLoop.Awoken.Contains(component))
-                    Messages.Send(component, "OnDestroy");
-                if (component is MonoBehaviour mb)
-                {
-                    EngineLoop.StopCoroutines(mb);
-                    EngineLoop.CancelInvoke(mb, null);
-                }
-                component.destroyed = true;
-            }
+            foreach (Component component in own)
+                Retire(component);
             transform.destroyed = true;
             transform.SetParent(null, false);
             destroyed = true;
