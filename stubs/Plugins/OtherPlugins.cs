@@ -1,7 +1,6 @@
 // Stand-ins for the optional plug-ins that src looks for by name: the UKMD unlocker
 // (com.whyis2plus2.UKMDUnlocker), the all-enemies enrage plug-in and the health-bar plug-in.
 // Only the types and members src reaches, doing their plain work.
-using System.Collections.Generic;
 using AngryLevelLoader.Managers;
 using BepInEx;
 using HarmonyLib;
@@ -42,13 +41,8 @@ namespace AllEnemiesEnragable
     public class AllEnemiesEnragablePlugin : BaseUnityPlugin
     {
         public static bool ForceEnrage;
-        public static readonly List<EnemyIdentifier> Enraged = new List<EnemyIdentifier>();
 
-        public static void EnrageEnemy(EnemyIdentifier eid)
-        {
-            if (!Enraged.Contains(eid))
-                Enraged.Add(eid);
-        }
+        public static void EnrageEnemy(EnemyIdentifier eid) { }
     }
 }
 
