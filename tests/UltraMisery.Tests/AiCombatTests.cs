@@ -34,9 +34,6 @@ public sealed class AiCombatTests : PluginTest
     private static void EnemyLoses(Enemy __instance, float multiplier) => __instance.health -= multiplier;
     private static void StepAndHit(Projectile __instance) { __instance.transform.position += Vector3.forward; __instance.Collided(precheckHit); }
 
-    private static MethodInfo M<T>(string name) => AccessTools.Method(typeof(T), name);
-    private static object Call(object target, string name, params object[] args) => AccessTools.Method(target.GetType(), name).Invoke(target, args);
-    private static void Set(object target, string field, object value) => AccessTools.Field(target.GetType(), field).SetValue(target, value);
     private static bool InAction(Component body) => (bool)AccessTools.Field(body.GetType(), "inAction").GetValue(body);
     private static void Hurt(EnemyIdentifier victim, float amount) => victim.GetComponent<Enemy>().GetHurt(victim.gameObject, Vector3.zero, amount, 0f);
     private static Collider Hit(Component enemy) => enemy.GetComponent<Collider>();

@@ -50,9 +50,7 @@ public sealed class EnemyBehaviourTests : PluginTest
         Calls.Add("Enrage");
     }
 
-    private static void Set(object target, string field, object value) => AccessTools.Field(target.GetType(), field).SetValue(target, value);
     private static T Get<T>(object target, string field) => (T)AccessTools.Field(target.GetType(), field).GetValue(target);
-    private static object Call(object target, string method, params object[] args) => AccessTools.Method(target.GetType(), method).Invoke(target, args);
 
     /// <summary>The enemy's script with the references the game's Awake would give it; a walker stands on the ground.</summary>
     private static T Script<T>(EnemyType type, Vector3 position, params Type[] more) where T : Component

@@ -62,8 +62,6 @@ public sealed class EnemyRulesTests : PluginTest
 
     private static EnemyIdentifier Id(Component script) => script.GetComponent<EnemyIdentifier>();
 
-    private static void Set(object instance, string field, object value) => AccessTools.Field(instance.GetType(), field).SetValue(instance, value);
-
     private static Transform RageEffect(EnemyIdentifier enemy) => enemy.transform.Find("UltraMisery Authentic Rage Effect");
 
     private static EnemyIdentifier Hunting(EnemyType type, params Type[] scripts)

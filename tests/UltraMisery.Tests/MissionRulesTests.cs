@@ -63,9 +63,6 @@ namespace UltraMisery.Tests
             return player.AddComponent<BoxCollider>();
         }
 
-        private static void Call(Component target, string method, params object[] args) =>
-            AccessTools.Method(target.GetType(), method).Invoke(target, args);
-
         private static StatsManager Stats(out Image panel)
         {
             var stats = new GameObject("Stats").AddComponent<StatsManager>();

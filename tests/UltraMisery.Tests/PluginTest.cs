@@ -66,6 +66,13 @@ namespace UltraMisery.Tests
             Plugin.Log.LogEvent += Record;
         }
 
+        protected static MethodInfo M<T>(string name) => AccessTools.Method(typeof(T), name);
+
+        /// <summary>Calls a game method as the game would, at any visibility.</summary>
+        protected static object Call(object target, string method, params object[] args) => AccessTools.Method(target.GetType(), method).Invoke(target, args);
+
+        protected static void Set(object target, string field, object value) => AccessTools.Field(target.GetType(), field).SetValue(target, value);
+
         protected static void Frames(int count = 1) => Host.RunFrames(count);
 
         protected static void RunFor(float seconds) => Host.RunFor(seconds);

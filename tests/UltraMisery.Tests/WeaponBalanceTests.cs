@@ -50,10 +50,7 @@ public sealed class WeaponBalanceTests : PluginTest
         throw new InvalidOperationException("thrown inside the scope");
     }
 
-    private static MethodInfo M<T>(string name) => AccessTools.Method(typeof(T), name);
-    private static object Call(object o, string name, params object[] args) => AccessTools.Method(o.GetType(), name).Invoke(o, args);
     private static object Get(object o, string field) => AccessTools.Field(o.GetType(), field).GetValue(o);
-    private static void Set(object o, string field, object value) => AccessTools.Field(o.GetType(), field).SetValue(o, value);
     private static GameObject Weapon(Type type) => new GameObject(type.Name, type);
     private static EnemyIdentifier Filth() => Enemy(EnemyType.Filth, Vector3.zero);
     private static Railcannon Rail(int variation) => Add<Railcannon>(r => r.variation = variation);
