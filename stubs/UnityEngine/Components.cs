@@ -21,7 +21,6 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get; internal set; }
-        public int shortNameHash { get; internal set; }
         public float normalizedTime { get; internal set; }
         public float length { get; internal set; }
 
@@ -67,7 +66,6 @@ namespace UnityEngine
             current = new AnimatorStateInfo
             {
                 fullPathHash = stateNameHash,
-                shortNameHash = stateNameHash,
                 normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime,
                 length = clip ? clip.length : 0f
             };

@@ -22,8 +22,6 @@ namespace UnityEngine
         /// <summary>A plain collider is a point at its transform; BoxCollider has a size.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
 
@@ -81,7 +79,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public static class Physics
@@ -157,10 +154,6 @@ namespace UnityEngine
             }
             return count;
         }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {

@@ -44,7 +44,6 @@ namespace UnityEngine.SceneManagement
         private static Scene dontDestroyOnLoad;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
 
         internal static string Name(int handle) => Names.TryGetValue(handle, out string name) ? name : "";
         internal static bool IsLoaded(int handle) => Loaded.Contains(handle);
@@ -68,9 +67,6 @@ namespace UnityEngine.SceneManagement
             active = scene;
             return true;
         }
-
-        public static Scene GetSceneByName(string name) =>
-            new Scene(Loaded.FirstOrDefault(h => Names[h] == name && h != dontDestroyOnLoad.handle));
 
         /// <summary>Loads an empty scene of that name: Single unloads every other scene and its objects first.</summary>
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneName, mode, null);
@@ -98,7 +94,6 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject root in scene.GetRootGameObjects())
                 Object.DestroyNow(root);
             Loaded.Remove(scene.handle);
-            sceneUnloaded?.Invoke(scene);
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
@@ -136,12 +131,6 @@ namespace UnityEngine.AI
     {
         public Vector3[] corners { get; internal set; } = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public void ClearCorners()
-        {
-            corners = new Vector3[0];
-            status = NavMeshPathStatus.PathInvalid;
-        }
     }
 
     public static class NavMesh
@@ -174,8 +163,6 @@ namespace UnityEngine.AI
         public float height { get; set; } = 2f;
         public int areaMask { get; set; } = NavMesh.AllAreas;
         public bool isStopped { get; set; }
-        public bool updatePosition { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
         public Vector3 velocity { get; set; }
         public bool isOnNavMesh => isActiveAndEnabled;
         public bool isOnOffMeshLink => false;
@@ -207,13 +194,5 @@ namespace UnityEngine.AI
 
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) =>
             NavMesh.CalculatePath(transform.position, targetPosition, areaMask, path);
-
-        public void ResetPath() => destinationValue = null;
-
-        public bool Warp(Vector3 newPosition)
-        {
-            transform.position = newPosition;
-            return true;
-        }
     }
 }

@@ -151,8 +151,6 @@ namespace UnityEngine.UI
         public int value { get; set; }
 
         public void AddOptions(List<string> options) => this.options.AddRange(options.Select(o => new OptionData(o)));
-        public void AddOptions(List<OptionData> options) => this.options.AddRange(options);
-        public void ClearOptions() => options.Clear();
     }
 
     public class LayoutGroup : UIBehaviour { }
