@@ -47,11 +47,18 @@ namespace UltraMisery.Example
         }
 
         /// <summary>Loads a scene as the game does; sceneLoaded fires.</summary>
-        public static void LoadScene(string name, LoadSceneMode mode = LoadSceneMode.Single) => SceneManager.LoadScene(name, mode);
+        public static void LoadScene(string name, LoadSceneMode mode = LoadSceneMode.Single) => LoadScene(name, null, mode);
 
-        /// <summary>Loads a scene as the game does, its objects built by content first; sceneLoaded fires.</summary>
-        public static void LoadScene(string name, Action content, LoadSceneMode mode = LoadSceneMode.Single) =>
+        /// <summary>
+        /// Loads a scene as the game does, its objects built by content first. A Single load records the
+        /// level in SceneHelper (the one before it as LastScene) before sceneLoaded fires.
+        /// </summary>
+        public static void LoadScene(string name, Action content, LoadSceneMode mode = LoadSceneMode.Single)
+        {
+            if (mode == LoadSceneMode.Single)
+                (SceneHelper.LastScene, SceneHelper.CurrentScene) = (SceneHelper.CurrentScene, name);
             EngineLoop.LoadScene(name, mode, content);
+        }
 
         public static void RunFrames(int count, float deltaTime = FrameTime)
         {

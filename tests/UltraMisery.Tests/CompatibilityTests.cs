@@ -235,7 +235,6 @@ namespace UltraMisery.Tests
         public void CustomLevelsDropForcedLoadoutsAndTheChristmasCheatScreen(bool custom)
         {
             AngrySceneManager.isInCustomLevel = custom;
-            SceneHelper.CurrentScene = Rules.ChristmasLevel;
             Select(true);
             GunSetter guns = null;
             FistControl fists = null;

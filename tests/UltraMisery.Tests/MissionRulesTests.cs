@@ -50,13 +50,6 @@ namespace UltraMisery.Tests
 
         private bool Logged(string text) => Log.Any(line => line.Contains(text));
 
-        /// <summary>Loads a level as the game does: SceneHelper names it first, then the scene loads with its objects.</summary>
-        private static void Level(string name, Action content = null)
-        {
-            SceneHelper.CurrentScene = name;
-            Host.LoadScene(name, content ?? (() => { }));
-        }
-
         private static Collider Player()
         {
             var player = new GameObject("Player") { tag = "Player" };
@@ -80,7 +73,7 @@ namespace UltraMisery.Tests
         public void SecretLoadIsReplacedByMissionRestart()
         {
             Select(true);
-            Level("Level 4-3");
+            Host.LoadScene("Level 4-3");
             SceneHelper.LoadSceneAsync("Level 4-S", true);
             Assert.Equal(new[] { "Level 4-3" }, loads);
             Assert.Contains("UltraMisery: secret load Level 4-S replaced with mission restart Level 4-3", Log);
@@ -90,8 +83,8 @@ namespace UltraMisery.Tests
         public void ArrivingInSecretSceneRestartsLastMissionWithoutSetup()
         {
             Select(true);
-            Level("Level 4-3");
-            Level("Level 4-S");
+            Host.LoadScene("Level 4-3");
+            Host.LoadScene("Level 4-S");
             Frames(2);
             Assert.True(Logged("full mission restart requested: secret scene loaded: Level 4-S"));
             Assert.Equal(new[] { "Level 4-3" }, loads);
@@ -106,7 +99,7 @@ namespace UltraMisery.Tests
             SpyRun(typeof(FinalPit), "SendInfo");
             SpyRun(typeof(AbruptLevelChanger), nameof(AbruptLevelChanger.AbruptChangeLevel));
             Select(true);
-            Level("Level 4-3");
+            Host.LoadScene("Level 4-3");
             Collider player = Player();
             var pit = new GameObject("Final pit").AddComponent<FinalPit>();
             pit.targetLevelName = "Level 4-S";
@@ -125,8 +118,8 @@ namespace UltraMisery.Tests
         [Fact]
         public void SelectingTheModeInsideSecretMissionRestarts()
         {
-            Level("Level 1-4");
-            Level("Level 1-S");
+            Host.LoadScene("Level 1-4");
+            Host.LoadScene("Level 1-S");
             Select(true);
             Assert.True(Logged("full mission restart requested: UltraMisery selected inside a secret mission"));
             Frames(2);
@@ -137,13 +130,13 @@ namespace UltraMisery.Tests
         public void CheatsAllowOneSecretEntry()
         {
             Select(true);
-            Level("Level 4-3");
+            Host.LoadScene("Level 4-3");
             SetCheats(true);
             SceneHelper.LoadSceneAsync("Level 4-S");
             SetCheats(false);
-            Level("Level 4-S");
+            Host.LoadScene("Level 4-S");
             Assert.False(Logged("full mission restart requested"));
-            Level("Level 4-S");
+            Host.LoadScene("Level 4-S");
             Frames(2);
             Assert.True(Logged("full mission restart requested: secret scene loaded: Level 4-S"));
             Assert.Equal(new[] { "Level 4-S", "Level 4-3" }, loads);
@@ -154,7 +147,7 @@ namespace UltraMisery.Tests
         {
             SpyRun(typeof(HudMessage), nameof(HudMessage.PlayMessage));
             Select(true);
-            Level("Level 3-1");
+            Host.LoadScene("Level 3-1");
             var quote = new GameObject("Quote").AddComponent<HudMessage>();
             quote.message = "\u201cYup, that\u2019s a <b>CAVITY</b>\u201d\n T. HAKITA";
             quote.PlayMessage();
@@ -174,7 +167,7 @@ namespace UltraMisery.Tests
             Spy(AccessTools.Method(typeof(FinalRank), nameof(FinalRank.SetRank)), prefix: nameof(SeeRank));
             Select(true);
             EnemyIdentifier[] bosses = null;
-            Level("Level 1-3", () => bosses = new[] { Enemy(EnemyType.Swordsmachine, Vector3.zero), Enemy(EnemyType.Swordsmachine, Vector3.one) });
+            Host.LoadScene("Level 1-3", () => bosses = new[] { Enemy(EnemyType.Swordsmachine, Vector3.zero), Enemy(EnemyType.Swordsmachine, Vector3.one) });
             StatsManager stats = Stats(out Image panel);
             stats.rankScore = 12;
             Assert.Equal("<color=#FF6A00>A</color>", stats.GetRanks(stats.killRanks, 40f, false, true));
@@ -204,7 +197,7 @@ namespace UltraMisery.Tests
         {
             Select(true);
             EnemyIdentifier rodent = null;
-            Level("Level 1-2", () => rodent = Enemy(EnemyType.VeryCancerousRodent, Vector3.zero));
+            Host.LoadScene("Level 1-2", () => rodent = Enemy(EnemyType.VeryCancerousRodent, Vector3.zero));
             StatsManager stats = Stats(out _);
             rodent.dead = true;
             rodent.ProcessDeath();
@@ -217,7 +210,7 @@ namespace UltraMisery.Tests
         public void LeavingTheBoundsCostsTheTopRank()
         {
             Select(true);
-            Level("Level 0-1");
+            Host.LoadScene("Level 0-1");
             StatsManager stats = Stats(out _);
             stats.rankScore = 12;
             stats.GetFinalRank();
@@ -266,7 +259,7 @@ namespace UltraMisery.Tests
             SpyRun(typeof(DualWieldPickup), "OnTriggerEnter");
             Spy(AccessTools.Method(typeof(ItemIdentifier), nameof(ItemIdentifier.CreateCopy)), prefix: nameof(GameCopiesItem));
             Select(true);
-            Level("Level 1-1");
+            Host.LoadScene("Level 1-1");
             Frames(2);
             var orb = new GameObject("Soul orb").AddComponent<Bonus>();
             var soap = new GameObject("Soap").AddComponent<Soap>();
@@ -285,7 +278,7 @@ namespace UltraMisery.Tests
         public void SanitizerSweepsTheSceneEveryHalfSecond()
         {
             Select(true);
-            Level("Level 1-1");
+            Host.LoadScene("Level 1-1");
             Frames(2);
             Assert.Equal("UltraMisery Scene Sanitizer", UnityEngine.Object.FindObjectOfType<UltraMiserySceneSanitizer>().name);
             var soap = new GameObject("Bar of soap");
@@ -307,7 +300,7 @@ namespace UltraMisery.Tests
         {
             Spy(AccessTools.Method(typeof(ItemIdentifier), nameof(ItemIdentifier.CreateCopy)), prefix: nameof(GameCopiesItem));
             Select(true);
-            Level("uk_construct", () => new GameObject("Sandbox").AddComponent<SandboxSaver>());
+            Host.LoadScene("uk_construct", () => new GameObject("Sandbox").AddComponent<SandboxSaver>());
             var soap = new GameObject("Soap").AddComponent<Soap>();
             ItemIdentifier copy = soap.gameObject.AddComponent<ItemIdentifier>().CreateCopy();
             RunFor(0.6f);
@@ -324,7 +317,7 @@ namespace UltraMisery.Tests
             Spy(AccessTools.Method(typeof(EnemyTarget), nameof(EnemyTarget.TrackPlayer)), prefix: nameof(GameTracksPlayer));
             Select(true);
             EnemyIdentifier enemy = null;
-            Level(level, () =>
+            Host.LoadScene(level, () =>
             {
                 new GameObject("Stats").AddComponent<StatsManager>().levelNumber = levelNumber;
                 Player().gameObject.AddComponent<PlayerTracker>();

@@ -170,7 +170,6 @@ namespace UltraMisery.Tests
         [Fact]
         public void InLevelZeroFiveTheStatueRunsItsOwnActivation()
         {
-            SceneHelper.CurrentScene = "Level 0-5";
             (StatueFake statue, EnemyIdentifier cerberus) = CerberusEncounter("Level 0-5", 0.5f, "Awaken");
 
             RunFor(0.6f);
