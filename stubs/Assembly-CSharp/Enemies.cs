@@ -28,8 +28,8 @@ public class Drone : EnemyScript, IEnrage
     private void HandleCollisionWithEnemy() { }
     private void Death() { }
     public void Explode() { }
-    public void Enrage() { }
-    public void UnEnrage() { }
+    public void Enrage() => isEnraged = true;
+    public void UnEnrage() => isEnraged = false;
 }
 
 public class Turret : EnemyScript
@@ -139,8 +139,8 @@ public class Gutterman : EnemyScript, IEnrage
     private void FallOver() { }
     private void Explode() { }
     private void ShieldBreak() { }
-    public void Enrage() { }
-    public void UnEnrage() { }
+    public void Enrage() => isEnraged = true;
+    public void UnEnrage() => isEnraged = false;
 }
 
 public class Mannequin : EnemyScript
@@ -205,8 +205,8 @@ public class SwordsMachine : EnemyScript, IEnrage
     private Animator anim;
     private bool inPhaseChange;
 
-    public void Enrage() { }
-    public void UnEnrage() { }
+    public void Enrage() => isEnraged = true;
+    public void UnEnrage() => isEnraged = false;
     public void Knockdown() { }
     private void Down() { }
     private void KnockdownEnd() { }
@@ -238,8 +238,8 @@ public class Mindflayer : EnemyScript, IEnrage
     public ContinuousBeam tempBeam;
     public bool isEnraged { get; set; }
 
-    public void Enrage() { }
-    public void UnEnrage() { }
+    public void Enrage() => isEnraged = true;
+    public void UnEnrage() => isEnraged = false;
     private void DeathExplosion() { }
 }
 
@@ -265,8 +265,8 @@ public class SpiderBody : EnemyScript, IEnrage
 {
     public bool isEnraged { get; set; }
 
-    public void Enrage() { }
-    public void UnEnrage() { }
+    public void Enrage() => isEnraged = true;
+    public void UnEnrage() => isEnraged = false;
 }
 
 public class MaliciousFace : EnemyScript, IEnrage
@@ -279,8 +279,8 @@ public class MaliciousFace : EnemyScript, IEnrage
     private void ShootProj() { }
     private void ProcessDeath() { }
     private void BreakCorpse() { }
-    public void Enrage() { }
-    public void UnEnrage() { }
+    public void Enrage() => isEnraged = true;
+    public void UnEnrage() => isEnraged = false;
 }
 
 public class StatueBoss : EnemyScript, IEnrage
@@ -289,8 +289,8 @@ public class StatueBoss : EnemyScript, IEnrage
 
     public void Start() { }
     private void AttackCheck() { }
-    public void Enrage() { }
-    public void UnEnrage() { }
+    public void Enrage() => isEnraged = true;
+    public void UnEnrage() => isEnraged = false;
 }
 
 public class StatueFake : MonoBehaviour
@@ -308,8 +308,8 @@ public class V2 : EnemyScript, IEnrage
     public bool isEnraged { get; set; }
 
     private void Start() { }
-    public void Enrage() { }
-    public void UnEnrage() { }
+    public void Enrage() => isEnraged = true;
+    public void UnEnrage() => isEnraged = false;
 }
 
 public class Power : EnemyScript

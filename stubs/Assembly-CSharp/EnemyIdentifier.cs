@@ -9,7 +9,7 @@ public class EnemyIdentifier : MonoBehaviour
     public EnemyType enemyType;
     public bool dead;
     public float health;
-    public float Health { get; set; }
+    public float Health => health;
     public bool puppet;
     public bool blessed;
     public bool isBoss;
@@ -103,12 +103,14 @@ public class EnemyTarget
         isEnemy = enemyIdentifier;
     }
 
-    public Vector3 position { get; set; }
-    public Vector3 headPosition { get; set; }
+    public Vector3 position => trackedTransform ? trackedTransform.position : default;
+    public Vector3 headPosition => position;
 
     public Vector3 GetNavPoint() => default;
 
-    public static EnemyTarget TrackPlayer() => default;
+    // A target on the player, or none without one.
+    public static EnemyTarget TrackPlayer() =>
+        NewMovement.Instance ? new EnemyTarget(NewMovement.Instance.transform) { isPlayer = true, isValid = true } : null;
 }
 
 public interface IEnrage

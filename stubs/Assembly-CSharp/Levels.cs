@@ -96,7 +96,7 @@ public class ItemIdentifier : MonoBehaviour
 {
     public ItemType itemType;
 
-    public ItemIdentifier CreateCopy() => default;
+    public ItemIdentifier CreateCopy() => Instantiate(this);
 }
 
 public class DualWieldPickup : MonoBehaviour

@@ -14,8 +14,8 @@ namespace ULTRAKILL.Enemy
         Transform Transform { get; }
         Vector3 Position { get; }
         Vector3 HeadPosition { get; }
-        bool isEnemy => default;
-        bool isPlayer => default;
+        bool isEnemy => Type == TargetType.Enemy;
+        bool isPlayer => Type == TargetType.Player;
         void UpdateCachedTransformData();
         void SetData(ref TargetData data);
     }

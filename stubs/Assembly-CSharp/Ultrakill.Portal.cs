@@ -12,6 +12,18 @@ namespace ULTRAKILL.Portal
     public class TargetTracker
     {
         public void RegisterTarget(ITarget target, CancellationToken token) { }
-        public TargetData CalculateData(TargetHandle handle) => default;
+
+        // The data of the handle's target, where it stands now (no portals are traversed here).
+        public TargetData CalculateData(TargetHandle handle)
+        {
+            ITarget target = handle?.target;
+            if (target == null) return default;
+            return new TargetData
+            {
+                target = target, handle = handle,
+                position = target.Position, realPosition = target.Position,
+                headPosition = target.HeadPosition, realHeadPosition = target.HeadPosition,
+            };
+        }
     }
 }

@@ -315,7 +315,7 @@ public sealed class AiCombatTests : PluginTest
         Deal(reaper, hand, 3f);
         Deal(attacker, hand, 3f);
         Assert.Equal(new[] { "Break 3" }, Seen);
-        attacker.target = new EnemyTarget(aimedAt) { position = aimedAt.transform.position };
+        attacker.target = new EnemyTarget(aimedAt);
         attacker.UpdateTarget();
         Assert.Same(hand, attacker.target.enemyIdentifier);
     }

@@ -43,13 +43,6 @@ public sealed class EnemyBehaviourTests : PluginTest
             throw new InvalidOperationException("dodge failed");
     }
 
-    /// <summary>What the game's Drone.Enrage does to the flag the rules read.</summary>
-    private static void EnrageTakesHold(Drone __instance)
-    {
-        __instance.isEnraged = true;
-        Calls.Add("Enrage");
-    }
-
     private static T Get<T>(object target, string field) => (T)AccessTools.Field(target.GetType(), field).GetValue(target);
 
     /// <summary>The enemy's script with the references the game's Awake would give it; a walker stands on the ground.</summary>
@@ -72,7 +65,7 @@ public sealed class EnemyBehaviourTests : PluginTest
     private static EnemyTarget PlayerTarget()
     {
         NewMovement.Instance = new GameObject("Player").AddComponent<NewMovement>();
-        return new EnemyTarget(NewMovement.Instance.transform) { isPlayer = true, isValid = true };
+        return EnemyTarget.TrackPlayer();
     }
 
     [Fact]
@@ -125,7 +118,7 @@ public sealed class EnemyBehaviourTests : PluginTest
         references.enrageEffect.AddComponent<EnrageEffect>();
         var geryon = Script<Geryon>(EnemyType.Filth, new Vector3(5, 0, 0), typeof(BossHealthBar));
         var eid = geryon.GetComponent<EnemyIdentifier>();
-        eid.Health = eid.health = 100f;
+        eid.health = 100f;
         geryon.GetComponent<BossHealthBar>().secondaryBar = true;
         geryon.onPhaseChange = new UnityEvent<string>();
         int phaseChanges = 0;
@@ -324,7 +317,7 @@ public sealed class EnemyBehaviourTests : PluginTest
         var virtue = Script<Drone>(EnemyType.Virtue, Vector3.zero);
         var crashing = Script<Drone>(EnemyType.Virtue, new Vector3(5, 0, 0));
         crashing.crashing = true;
-        Spy(AccessTools.Method(typeof(Drone), "Enrage"), postfix: nameof(EnrageTakesHold));
+        Watch(typeof(Drone), "Enrage");
         Spy(AccessTools.Method(typeof(EnemyIdentifier), "UpdateBuffs", Type.EmptyTypes), postfix: nameof(Record));
         Frames(2);
         Assert.Equal(new[] { "Enrage", "UpdateBuffs" }, Calls);
@@ -424,12 +417,12 @@ public sealed class EnemyBehaviourTests : PluginTest
         raging.isEnraged = true;
         Watch(typeof(MaliciousFace), "Enrage", "UnEnrage");
         Frames();
-        // The stand-in's Enrage leaves isEnraged false, so the calm face's flags stay false.
-        Assert.Equal(new[] { false, false, true, true }, new[] { calm, raging }.Select(face => face.GetComponent<UltraMiseryForcedEnrage>())
-            .SelectMany(flags => new[] { flags.NativeEnrageApplied, flags.DirectEnrageApplied }));
+        Assert.All(new[] { calm, raging }.Select(face => face.GetComponent<UltraMiseryForcedEnrage>())
+            .SelectMany(flags => new[] { flags.NativeEnrageApplied, flags.DirectEnrageApplied }), Assert.True);
         raging.UnEnrage();
         calm.UnEnrage();
-        Assert.Equal(new[] { "Enrage", "UnEnrage skipped", "UnEnrage" }, Calls);
+        Assert.Equal(new[] { "Enrage", "UnEnrage skipped", "UnEnrage skipped" }, Calls);
+        Assert.True(calm.isEnraged && raging.isEnraged);
     }
 
     [Fact]
@@ -522,7 +515,6 @@ public sealed class EnemyBehaviourTests : PluginTest
         public EnemyIdentifier EID => eid;
         public GameObject GameObject => eid.gameObject;
         public Transform Transform => eid.transform;
-        public bool isEnemy => true;
         public int Id => 0;
         public TargetType Type => TargetType.Enemy;
         public Rigidbody Rigidbody => null;

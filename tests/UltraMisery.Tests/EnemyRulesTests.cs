@@ -34,9 +34,8 @@ public sealed class EnemyRulesTests : PluginTest
     private static void SeeMaxFallSpeed(float ___maxFallSpeed) => seenMaxFallSpeed = ___maxFallSpeed;
     private static void SeeWicked(bool on) => wicked.Add(on);
     private static void SeeRoute() => routed.Add(Time.time);
-    // The game's parts the plain stand-ins leave out: what Enrage leaves behind, a target that
-    // passes the game's check, and a wall on the sight line to it.
-    private static void GameEnrage(IEnrage __instance) => AccessTools.Property(__instance.GetType(), "isEnraged").SetValue(__instance, true);
+    // The game's parts the plain stand-ins leave out: a target that passes the game's check, and
+    // a wall on the sight line to it.
     private static void ValidTarget(ref bool __result) => __result = true;
     private static void BehindWall(ref bool __result) => __result = true;
 
@@ -69,7 +68,7 @@ public sealed class EnemyRulesTests : PluginTest
         EnemyIdentifier enemy = Enemy(type, Vector3.zero, scripts);
         var player = new GameObject("Player").transform;
         player.position = new Vector3(0f, 1f, 10f);
-        enemy.target = new EnemyTarget(player) { isPlayer = true, isValid = true, position = player.position, headPosition = player.position };
+        enemy.target = new EnemyTarget(player) { isPlayer = true, isValid = true };
         return enemy;
     }
 
@@ -143,8 +142,6 @@ public sealed class EnemyRulesTests : PluginTest
     [Fact]
     public void DeathsAreClean()
     {
-        SpyOn(typeof(MaliciousFace), "Enrage", postfix: nameof(GameEnrage));
-        SpyOn(typeof(Drone), "Enrage", postfix: nameof(GameEnrage));
         Watch(typeof(Mindflayer), "DeathExplosion");
         Watch(typeof(Gutterman), "Explode", "ShieldBreak");
         Watch(typeof(Streetcleaner), "HandleCanisterHit", "CanisterExplosion");
@@ -300,7 +297,7 @@ public sealed class EnemyRulesTests : PluginTest
         public Rigidbody Rigidbody => null;
         public Transform Transform => body.transform;
         public Vector3 Position => body.transform.position;
-        public Vector3 HeadPosition => Position;
+        public Vector3 HeadPosition => Position + Vector3.up;
         public void UpdateCachedTransformData() { }
         public void SetData(ref TargetData data) { }
     }
@@ -321,6 +318,12 @@ public sealed class EnemyRulesTests : PluginTest
         var candidate = new TargetDataRef { target = new Target(Id(drone).target.trackedTransform.gameObject) };
         var shot = new object[] { new TargetData { handle = new TargetHandle { target = candidate.target } } };
         Select(true);
+        // An enemy candidate is seen through the wall only while it lives.
+        EnemyIdentifier foe = Enemy(EnemyType.Filth, Vector3.one);
+        var enemyCandidate = new TargetDataRef { target = foe.gameObject.AddComponent<UltraMiserySupportTarget>() };
+        Assert.True(query.predicate(enemyCandidate));
+        foe.dead = true;
+        Assert.False(query.predicate(enemyCandidate));
 
         float start = Time.time;
         for (float t = 0f; t < 16f; t = Time.time - start)
@@ -378,6 +381,30 @@ public sealed class EnemyRulesTests : PluginTest
         RunFor(0.2f);
         Assert.False(thrown);
         Assert.Contains(Log, line => line.StartsWith("Homing orb motion: removed launched orb stalled for 2 seconds; object=Thrown"));
+    }
+
+    [Fact]
+    public void StrayAimsAHeldTargetAtThePlayersHeadOrTheEnemysBody()
+    {
+        new GameObject("Portals").AddComponent<ULTRAKILL.Portal.PortalManagerV2>();
+        var thrower = Enemy(EnemyType.Stray, Vector3.zero, typeof(ZombieProjectiles)).GetComponent<ZombieProjectiles>();
+        Set(thrower, "eid", Id(thrower));
+        Set(thrower, "shootPos", thrower.transform);
+        var player = new GameObject("Player");
+        player.transform.position = new Vector3(0f, 0f, 10f);
+        EnemyIdentifier foe = Enemy(EnemyType.Filth, new Vector3(10f, 0f, 0f));
+        SetCheats(true);
+        Select(true);
+
+        foreach ((ITarget target, Vector3 aim) in new (ITarget, Vector3)[] { (new Target(player), new Vector3(0f, 1f, 10f)),
+            (foe.gameObject.AddComponent<UltraMiserySupportTarget>(), foe.transform.position) })
+        {
+            Projectile thrown = Orb("Thrown");
+            Set(thrower, "currentProjectile", thrown.gameObject);
+            Set(thrower, "targetHandle", new TargetHandle { target = target });
+            thrower.ThrowProjectile();
+            Assert.True(aim.normalized == thrown.transform.forward, $"aimed {thrown.transform.forward}");
+        }
     }
 
     [Theory]

@@ -18,7 +18,6 @@ namespace UltraMisery.Tests
         private static readonly List<string> loads = new List<string>();
         private static readonly List<bool> ran = new List<bool>();
         private static readonly List<float> rankValues = new List<float>();
-        private static readonly EnemyTarget playerTarget = new EnemyTarget(default(Transform)) { isPlayer = true, isValid = true };
         private static string shownRank;
         private static int marked;
         private readonly string scene = SceneHelper.CurrentScene;
@@ -43,8 +42,6 @@ namespace UltraMisery.Tests
 
         // Stand in for the game's own bodies where the plug-in changes what they return.
         private static bool GameRatesKillsS(ref string __result) { __result = RedS; return false; }
-        private static bool GameCopiesItem(ItemIdentifier __instance, ref ItemIdentifier __result) { __result = UnityEngine.Object.Instantiate(__instance); return false; }
-        private static bool GameTracksPlayer(ref EnemyTarget __result) { __result = playerTarget; return false; }
 
         private void SpyRun(Type type, string method) => Spy(AccessTools.Method(type, method), postfix: nameof(SeeRun));
 
@@ -257,7 +254,6 @@ namespace UltraMisery.Tests
         public void PickupsAreRemovedAtStart()
         {
             SpyRun(typeof(DualWieldPickup), "OnTriggerEnter");
-            Spy(AccessTools.Method(typeof(ItemIdentifier), nameof(ItemIdentifier.CreateCopy)), prefix: nameof(GameCopiesItem));
             Select(true);
             Host.LoadScene("Level 1-1");
             Frames(2);
@@ -298,7 +294,6 @@ namespace UltraMisery.Tests
         [Fact]
         public void SandboxKeepsSoap()
         {
-            Spy(AccessTools.Method(typeof(ItemIdentifier), nameof(ItemIdentifier.CreateCopy)), prefix: nameof(GameCopiesItem));
             Select(true);
             Host.LoadScene("uk_construct", () => new GameObject("Sandbox").AddComponent<SandboxSaver>());
             var soap = new GameObject("Soap").AddComponent<Soap>();
@@ -314,20 +309,23 @@ namespace UltraMisery.Tests
         public void EveryEnemyHuntsThePlayerInSevenThree(string level, int levelNumber)
         {
             Spy(AccessTools.Method(typeof(EnemyIdentifier), nameof(EnemyIdentifier.PlayerMarkedForDeath)), postfix: nameof(SeeMarked));
-            Spy(AccessTools.Method(typeof(EnemyTarget), nameof(EnemyTarget.TrackPlayer)), prefix: nameof(GameTracksPlayer));
             Select(true);
             EnemyIdentifier enemy = null;
+            Transform player = null;
             Host.LoadScene(level, () =>
             {
                 new GameObject("Stats").AddComponent<StatsManager>().levelNumber = levelNumber;
-                Player().gameObject.AddComponent<PlayerTracker>();
+                player = Player().transform;
+                player.position = new Vector3(0, 0, 10);
+                player.gameObject.AddComponent<PlayerTracker>();
+                player.gameObject.AddComponent<NewMovement>();
                 enemy = Enemy(EnemyType.Filth, Vector3.zero);
                 enemy.ignorePlayer = enemy.IgnorePlayer = enemy.AttackEnemies = true;
             });
             Frames(3);
             Assert.True(marked > 0);
             Assert.False(enemy.ignorePlayer);
-            Assert.Same(playerTarget, enemy.target);
+            Assert.Equal((true, player.position), (enemy.target.isPlayer, enemy.target.position));
             Assert.False(enemy.IgnorePlayer);
             Assert.False(enemy.AttackEnemies);
             Assert.True(Logged("7-3 default player targeting enabled"));
