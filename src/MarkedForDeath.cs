@@ -99,8 +99,9 @@ internal static class SevenThreeAttackPlayerPatch
 {
     private static void Postfix(EnemyIdentifier __instance, ref bool __result)
     {
-        // Infighting is turned off so marked enemies keep hunting the player.
-        if (MarkedForDeathRules.Applies(__instance) && !LifestealRules.AiCombatAllowed)
+        // Infighting is turned off so marked enemies keep hunting the player, unless the
+        // infighting cheat is on.
+        if (MarkedForDeathRules.Applies(__instance) && !LifestealRules.AiCombatAllowed && !EnemiesHateEnemies.Active)
             __result = false;
     }
 }

@@ -518,7 +518,7 @@ namespace UltraMisery
             if (!string.Equals(owner.name, "Level 8-3", StringComparison.OrdinalIgnoreCase))
                 return owner.handle != SceneManager.GetActiveScene().handle ||
                     !string.Equals(SceneHelper.CurrentScene, "Level 8-3", StringComparison.OrdinalIgnoreCase);
-            return false;
+            return owner.handle != SceneManager.GetActiveScene().handle;
         }
     }
 
