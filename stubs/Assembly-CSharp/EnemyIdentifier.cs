@@ -97,11 +97,8 @@ public class EnemyTarget
         isValid = trackedTransform;
     }
 
-    public EnemyTarget(EnemyIdentifier enemyIdentifier) : this(enemyIdentifier ? enemyIdentifier.transform : null)
-    {
+    public EnemyTarget(EnemyIdentifier enemyIdentifier) : this(enemyIdentifier ? enemyIdentifier.transform : null) =>
         this.enemyIdentifier = enemyIdentifier;
-        isEnemy = enemyIdentifier;
-    }
 
     public Vector3 position => trackedTransform ? trackedTransform.position : default;
     public Vector3 headPosition => position;
@@ -110,7 +107,7 @@ public class EnemyTarget
 
     // A target on the player, or none without one.
     public static EnemyTarget TrackPlayer() =>
-        NewMovement.Instance ? new EnemyTarget(NewMovement.Instance.transform) { isPlayer = true, isValid = true } : null;
+        NewMovement.Instance ? new EnemyTarget(NewMovement.Instance.transform) { isPlayer = true } : null;
 }
 
 public interface IEnrage
