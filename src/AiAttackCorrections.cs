@@ -219,8 +219,8 @@ namespace UltraMisery {
                 if (!check || !box || !box.enabled || !box.gameObject.activeInHierarchy) continue;
                 // Example: a box centred at (0,1,5) after moving (0,0,2) is merged with one at
                 // (0,1,3), covering both positions as one axis-aligned box.
-                var bounds = box.bounds; var swept = new Bounds(bounds.center - movement, bounds.size);
-                bounds.Encapsulate(swept);
+                var bounds = box.bounds;
+                bounds.Encapsulate(new Bounds(bounds.center - movement, bounds.size));
                 // The 64-slot buffer caps hits per box per step; extra overlaps are dropped.
                 int count = Physics.OverlapBoxNonAlloc(bounds.center, bounds.extents, overlaps,
                     Quaternion.identity, 5120, QueryTriggerInteraction.Collide);

@@ -137,10 +137,10 @@ internal static class ArenaSupportEnemyPatch {
         for (int attempt = 0; attempt < anchors.Count; ++attempt) {
             Transform anchor = anchors[(firstAnchor + attempt) % anchors.Count];
             if (!anchor) continue;
-            for (int ring = 0; ring < 32; ++ring) {
-                float angle = (ring % 8) * (Mathf.PI * 0.25f);
+            for (int probeIndex = 0; probeIndex < 32; ++probeIndex) {
+                float angle = (probeIndex % 8) * (Mathf.PI * 0.25f);
                 Vector2 radial = new(Mathf.Cos(angle), Mathf.Sin(angle));
-                float radius = 0.9f + (ring / 8) * 0.9f;
+                float radius = 0.9f + (probeIndex / 8) * 0.9f;
                 Vector3 probe = anchor.position + new Vector3(radial.x, 0f, radial.y) * radius;
                 if (!TryProjectToReachableGround(probe, anchor.position, reserved, true, out position)) continue;
                 rotation = anchor.rotation;
@@ -160,7 +160,7 @@ internal static class ArenaSupportEnemyPatch {
     }
     private static bool TryProjectToReachableGround(Vector3 probe, Vector3 anchor, List<Vector3> reserved,
         bool requireNavMesh, out Vector3 position) {
-        int mask = (int)LayerMaskDefaults.Get(LMD.Environment);
+        int mask = LayerMaskDefaults.Get(LMD.Environment);
         // Casts down from 12 units above the probe, over 32 units, so the ground can be found from
         // 12 above to 20 below the probe.
         if (!Physics.Raycast(probe + Vector3.up * 12f, Vector3.down, out RaycastHit ground, 32f, mask, QueryTriggerInteraction.Ignore)) {

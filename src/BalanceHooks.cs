@@ -49,10 +49,10 @@ static class RocketWhiplashBalancePatch
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         int count = 0;
-        foreach (var cursor in instructions)
+        foreach (var instruction in instructions)
         {
-            yield return cursor;
-            if (cursor.operand is MethodInfo method
+            yield return instruction;
+            if (instruction.operand is MethodInfo method
                 && method.DeclaringType == typeof(ObjectTracker)
                 && method.Name == nameof(ObjectTracker.GetGrenade))
             {
@@ -207,30 +207,30 @@ static class WhiplashEnemyPullBalancePatch
     static IEnumerable<CodeInstruction> Transpiler(
         IEnumerable<CodeInstruction> instructions)
     {
-        var target = typeof(HookArm).GetField("caughtEid",
+        var caughtEidField = typeof(HookArm).GetField("caughtEid",
             BindingFlags.Instance | BindingFlags.NonPublic);
-        if (target == null)
+        if (caughtEidField == null)
             throw new System.MissingFieldException(typeof(HookArm).FullName, "caughtEid");
         int assignments = 0;
-        foreach (var cursor in instructions)
+        foreach (var instruction in instructions)
         {
             // Each store to lightTarget first passes the value through Classify with caughtEid,
             // turning enemy pulls into non-light ones.
-            if (cursor.opcode == OpCodes.Stfld
-                && cursor.operand is FieldInfo field
+            if (instruction.opcode == OpCodes.Stfld
+                && instruction.operand is FieldInfo field
                 && field.DeclaringType == typeof(HookArm)
                 && field.Name == "lightTarget")
             {
                 // Keep a branch target on the loaded HookArm instance.
                 yield return new CodeInstruction(OpCodes.Ldarg_0)
-                    .MoveLabelsFrom(cursor);
-                yield return new CodeInstruction(OpCodes.Ldfld, target);
+                    .MoveLabelsFrom(instruction);
+                yield return new CodeInstruction(OpCodes.Ldfld, caughtEidField);
                 yield return new CodeInstruction(OpCodes.Call,
                     WeaponPatchReflection.Method(typeof(WhiplashEnemyPullBalancePatch),
                         nameof(Classify)));
                 assignments++;
             }
-            yield return cursor;
+            yield return instruction;
         }
         // Four assignments are expected; any other count means the method changed and patching is
         // aborted.

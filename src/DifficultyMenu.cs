@@ -142,18 +142,17 @@ namespace UltraMisery
         {
             // Prefers a difficulty-5 button as the template and falls back to difficulty 4. Marked
             // clones are never used as a template.
-            DifficultySelectButton violent = null;
-            var buttons = Object.FindObjectsOfType<DifficultySelectButton>();
-            foreach (var button in buttons)
+            DifficultySelectButton fallback = null;
+            foreach (var button in Object.FindObjectsOfType<DifficultySelectButton>())
                 if (button && button.gameObject.activeInHierarchy &&
                     !button.GetComponent<UltraMiseryDifficultyMarker>())
                 {
                     if (button.difficulty == 5)
                         return button;
                     if (button.difficulty == 4)
-                        violent = button;
+                        fallback = button;
                 }
-            return violent;
+            return fallback;
         }
 
         private static void RebuildContainingLayouts(RectTransform rect)

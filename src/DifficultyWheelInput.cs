@@ -17,10 +17,10 @@ internal sealed class DifficultyWheelInput : MonoBehaviour {
     /// Adds at most one instance per ScrollRect. Buttons with no ScrollRect parent are ignored.
     /// </summary>
     internal static void Ensure(Transform button) {
-        ScrollRect current=button.GetComponentInParent<ScrollRect>();
-        if(!current||current.GetComponent<DifficultyWheelInput>())return;
-        var owner=current.gameObject.AddComponent<DifficultyWheelInput>();
-        owner.scroll=current;owner.canvas=current.GetComponentInParent<Canvas>();
+        ScrollRect scrollRect=button.GetComponentInParent<ScrollRect>();
+        if(!scrollRect||scrollRect.GetComponent<DifficultyWheelInput>())return;
+        var input=scrollRect.gameObject.AddComponent<DifficultyWheelInput>();
+        input.scroll=scrollRect;input.canvas=scrollRect.GetComponentInParent<Canvas>();
     }
     private void LateUpdate() {
         // Skips the frame if the patched OnScroll already ran for this ScrollRect, so one notch
@@ -32,16 +32,16 @@ internal sealed class DifficultyWheelInput : MonoBehaviour {
         // 120 gives 1 and a raw y of -240 gives -2.
         Vector2 raw=Mouse.current.scroll.ReadValue()/120f;
         if(Mathf.Approximately(raw.y,0f))return;
-        Vector2 p=Mouse.current.position.ReadValue();
+        Vector2 pointerPosition=Mouse.current.position.ReadValue();
         // Overlay canvases need a null camera for the screen-point test. Other render modes use
         // the canvas world camera.
-        Camera c=canvas&&canvas.renderMode!=RenderMode.ScreenSpaceOverlay?canvas.worldCamera:null;
-        if(!RectTransformUtility.RectangleContainsScreenPoint(scroll.viewport,p,c))return;
-        var e=new PointerEventData(EventSystem.current){position=p,scrollDelta=raw};
-        hits.Clear();EventSystem.current.RaycastAll(e,hits);
+        Camera eventCamera=canvas&&canvas.renderMode!=RenderMode.ScreenSpaceOverlay?canvas.worldCamera:null;
+        if(!RectTransformUtility.RectangleContainsScreenPoint(scroll.viewport,pointerPosition,eventCamera))return;
+        var eventData=new PointerEventData(EventSystem.current){position=pointerPosition,scrollDelta=raw};
+        hits.Clear();EventSystem.current.RaycastAll(eventData,hits);
         // The top raycast hit must belong to this scroll view. Otherwise a popup or other UI
         // covering the viewport would scroll the list underneath it.
         if(hits.Count>0&&!hits[0].gameObject.transform.IsChildOf(scroll.transform))return;
-        scroll.OnScroll(e);
+        scroll.OnScroll(eventData);
     }
 }

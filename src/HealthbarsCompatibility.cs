@@ -272,8 +272,7 @@ internal static class HealthbarsCompatibility
 
     private static void LogSkippedEnemy(EnemyIdentifier enemy)
     {
-        int id = enemy.GetInstanceID();
-        if (LoggedSkippedEnemies.Add(id))
+        if (LoggedSkippedEnemies.Add(enemy.GetInstanceID()))
         {
             Plugin.Log.LogDebug($"Skipped unsafe Healthbars attachment for {enemy.enemyType} '{enemy.name}'.");
         }

@@ -6,7 +6,7 @@ namespace UltraMisery;
 
 internal static class HomingOrbMotionRules
 {
-    private const float HomingOrbLifetimeSeconds = 2f;
+    private const float MaximumStallSeconds = 2f;
     private const int MaximumMotionReportsPerScene = 10;
     private static int reported;
     private static int scene = -1;
@@ -15,7 +15,7 @@ internal static class HomingOrbMotionRules
         bool undeflectable, bool held, bool launched) =>
         active && !decorative && !hittingPlayer && !undeflectable && !held && launched;
 
-    internal static bool Expired(float seconds) => seconds >= HomingOrbLifetimeSeconds;
+    internal static bool Expired(float seconds) => seconds >= MaximumStallSeconds;
 
     /// <summary>
     /// At most 10 warnings per scene handle; the counter resets whenever a shot from a different

@@ -8,7 +8,7 @@ namespace UltraMisery;
 /// </summary>
 internal sealed class UltraMiseryBossGeometry : MonoBehaviour
 {
-    internal Collider[] Hits;
+    internal Collider[] Colliders;
     internal Bounds Bounds;
     internal float BoundsAfter;
     internal bool HasBounds;
@@ -17,7 +17,7 @@ internal sealed class UltraMiseryBossGeometry : MonoBehaviour
     {
         // Includes inactive children, so colliders enabled later are still found; each use
         // rechecks their active and enabled state.
-        Hits = GetComponentsInChildren<Collider>(true);
+        Colliders = GetComponentsInChildren<Collider>(true);
     }
 }
 
@@ -138,7 +138,7 @@ internal static class LargeBossTargetRules
 
         bounds = default;
         bool found = false;
-        foreach (Collider hit in geometry.Hits)
+        foreach (Collider hit in geometry.Colliders)
         {
             if (Damageable(hit, boss))
             {
@@ -205,7 +205,7 @@ internal static class LargeBossTargetRules
         // Non-projectile attackers are assumed to fire from one unit above their pivot.
         Vector3 origin = attacker.transform.position + (attacker is Projectile ? Vector3.zero : Vector3.up);
         float nearest = float.PositiveInfinity;
-        foreach (Collider hit in geometry.Hits)
+        foreach (Collider hit in geometry.Colliders)
         {
             if (!Damageable(hit, boss))
             {
@@ -234,7 +234,7 @@ internal static class LargeBossTargetRules
             }
 
             bool cover = false;
-            foreach (Collider armour in geometry.Hits)
+            foreach (Collider armour in geometry.Colliders)
             {
                 // A point counts as covered only when an Armor collider is hit more than 0.01
                 // units before it.

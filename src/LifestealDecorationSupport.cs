@@ -183,11 +183,11 @@ internal static class MeshStatueDiscovery
                     var mesh = MeshOf(renderer);
                     if (!mesh || renderer.GetComponentInParent<StatueFake>(true) || renderer.GetComponentInParent<MannequinPoses>(true)) continue;
                     bool matched = false;
-                    foreach (var pair in Signatures)
+                    foreach (var signature in Signatures)
                     {
-                        if (!SameBody(pair.Mesh, mesh)) continue;
+                        if (!SameBody(signature.Mesh, mesh)) continue;
                         var target = renderer.transform;
-                        if (pair.Type == EnemyType.Cerberus && target.parent)
+                        if (signature.Type == EnemyType.Cerberus && target.parent)
                         {
                             // When several children hold Cerberus body meshes,
                             // patch the parent owning them all.
@@ -204,8 +204,8 @@ internal static class MeshStatueDiscovery
                         }
                         var mine = target.GetComponent<UltraMiseryMeshStatue>();
                         if (!mine) { mine = target.gameObject.AddComponent<UltraMiseryMeshStatue>();
-                            Plugin.Log.LogInfo($@"Recognized decorative {pair.Type} body: scene={scene.name}, object={target.name}, mesh={mesh.name}."); }
-                        mine.Type = pair.Type; mine.Body = renderer; mine.BodyMesh = mesh;
+                            Plugin.Log.LogInfo($@"Recognized decorative {signature.Type} body: scene={scene.name}, object={target.name}, mesh={mesh.name}."); }
+                        mine.Type = signature.Type; mine.Body = renderer; mine.BodyMesh = mesh;
                         // Repeated captures add each renderer only once, so Variants never holds
                         // duplicates.
                         if (!mine.Variants.Contains(renderer)) mine.Variants = mine.Variants.Concat([renderer]).ToArray();

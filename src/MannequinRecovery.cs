@@ -13,7 +13,7 @@ internal static class MannequinRecoveryRules
     /// </summary>
     private static readonly ConditionalWeakTable<Mannequin, Watch> Watches = new();
 
-    internal sealed class Watch { internal float Age, Stalled, Progress; internal int State; }
+    internal sealed class Watch { internal float Age, Stalled, Progress; internal int StateHash; }
 
     internal static void Reset(Mannequin enemy) => Watches.Remove(enemy);
 
@@ -38,10 +38,10 @@ internal static class MannequinRecoveryRules
         var state = animator.GetCurrentAnimatorStateInfo(0);
         // A new state hash or a normalized time shift above 0.0001 counts as progress and zeroes
         // the stall timer.
-        var moving = state.fullPathHash != watch.State || Mathf.Abs(state.normalizedTime - watch.Progress) > 0.0001f;
+        var moving = state.fullPathHash != watch.StateHash || Mathf.Abs(state.normalizedTime - watch.Progress) > 0.0001f;
         watch.Age += Time.deltaTime;
         watch.Stalled = moving ? 0f : watch.Stalled + Time.deltaTime;
-        watch.State = state.fullPathHash;
+        watch.StateHash = state.fullPathHash;
         watch.Progress = state.normalizedTime;
         var supportedAction = enemy.mostRecentAction == "Melee Attack" || enemy.mostRecentAction == "Projectile Attack" ||
             (enemy.mostRecentAction == "Landing" && !enemy.jumping);

@@ -23,7 +23,7 @@ internal static class MarksmanBalanceRules
     internal static bool See(Vision vision, VisionQuery query, out TargetDataRef data)
     {
         if (!WeaponBalanceRules.Active || query.Name != "CoinEnemy") return vision.TrySee(query, out data);
-        float hp = float.NegativeInfinity, distance = float.PositiveInfinity;
+        float bestHp = float.NegativeInfinity, bestDistance = float.PositiveInfinity;
         EnemyIdentifier best = null;
         // The scan predicate always returns false so every visible candidate is visited and none
         // is taken early.
@@ -31,18 +31,18 @@ internal static class MarksmanBalanceRules
         {
             if (!query.predicate(t)) return false;
             var d = (t.position - vision.sourcePos).sqrMagnitude;
-            if (Better(t.target.EID.health, d, hp, distance))
+            if (Better(t.target.EID.health, d, bestHp, bestDistance))
             {
                 best = t.target.EID;
-                hp = best.health;
-                distance = d;
+                bestHp = best.health;
+                bestDistance = d;
             }
             return false;
         });
         vision.TrySee(scan, out data);
         if (!best) return false;
         var chosen = new VisionQuery("UltraMiseryCoinChosen", t => t.target.EID == best && query.predicate(t) &&
-            (t.position - vision.sourcePos).sqrMagnitude <= distance + 0.001f);
+            (t.position - vision.sourcePos).sqrMagnitude <= bestDistance + 0.001f);
         return vision.TrySee(chosen, out data);
     }
 

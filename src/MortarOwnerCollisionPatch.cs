@@ -11,18 +11,18 @@ namespace UltraMisery;
 internal sealed class UltraMiseryMortarClearance : MonoBehaviour {
     private readonly List<(Collider, Collider)> changedPairs = new();
     private Projectile shot;
-    private Collider[] shells;
+    private Collider[] shellColliders;
 
     internal void Bind(EnemyIdentifier owner) {
         shot = GetComponent<Projectile>();
         // Includes inactive children, so colliders that are enabled later are covered too.
-        shells = GetComponentsInChildren<Collider>(true);
+        shellColliders = GetComponentsInChildren<Collider>(true);
         // Clears any pairs from an earlier Bind before rebinding, so a shell rebound to a new
         // owner does not keep ignoring the old one.
         Restore();
-        Collider[] foreign = owner.GetComponentsInChildren<Collider>(true);
-        foreach (Collider shellCollider in shells)
-            foreach (Collider ownerCollider in foreign)
+        Collider[] ownerColliders = owner.GetComponentsInChildren<Collider>(true);
+        foreach (Collider shellCollider in shellColliders)
+            foreach (Collider ownerCollider in ownerColliders)
                 if (shellCollider && ownerCollider && shellCollider != ownerCollider && EarthmoverDefenceRules.HitsOwner(owner, ownerCollider)
                     && !Physics.GetIgnoreCollision(shellCollider, ownerCollider)) {
                     Physics.IgnoreCollision(shellCollider, ownerCollider, true);

@@ -49,9 +49,9 @@ internal static class ObstructedAttackRules
         // Destinations are recalculated at most twice per second.
         s.NextRoute = Time.time + .5f;
         var agent = owner.GetComponent<NavMeshAgent>();
-        Enemy boss = owner.GetComponent<Enemy>();
-        if (!boss || !agent || !agent.enabled || !agent.isOnNavMesh || agent.isOnOffMeshLink) return;
-        boss.SetDestination(LargeBossTargetRules.Approach(owner.target.position, boss));
+        Enemy enemy = owner.GetComponent<Enemy>();
+        if (!enemy || !agent || !agent.enabled || !agent.isOnNavMesh || agent.isOnOffMeshLink) return;
+        enemy.SetDestination(LargeBossTargetRules.Approach(owner.target.position, enemy));
     }
 }
 [HarmonyPatch(typeof(EnemyIdentifier), "Update")]

@@ -226,8 +226,7 @@ namespace UltraMisery
             // also counts.
             for (Transform current = owner.transform; current; current = current.parent)
             {
-                string name = current.name;
-                if (name.StartsWith("CentaurRocketLauncher", StringComparison.OrdinalIgnoreCase))
+                if (current.name.StartsWith("CentaurRocketLauncher", StringComparison.OrdinalIgnoreCase))
                     return true;
             }
             return false;
@@ -612,10 +611,10 @@ namespace UltraMisery
         {
             if (!UltraMiseryState.IsActive || !enemy)
                 return;
-            bool whole = enemy.beenGasolined || enemy.isGasolined;
+            bool oiled = enemy.beenGasolined || enemy.isGasolined;
             // An enemy that is neither oiled nor burning is left untouched, so repeated calls are
             // cheap.
-            if (!whole && (enemy.burners == null || enemy.burners.Count == 0))
+            if (!oiled && (enemy.burners == null || enemy.burners.Count == 0))
                 return;
 
             enemy.CancelInvoke("Burn");
@@ -630,7 +629,7 @@ namespace UltraMisery
             }
             enemy.burners?.Clear();
             enemy.beenGasolined = false;
-            if (whole)
+            if (oiled)
             {
                 foreach (Renderer renderer in enemy.GetComponentsInChildren<Renderer>(true))
                 {

@@ -55,11 +55,11 @@ internal static class PiercerWallbangPatch
         if (!UltraMiseryState.IsActive || !__instance.GetComponent<UltraMiseryPiercerCharge>()) return;
         // Originals are kept so the finalizer can restore them even if Shoot throws.
         __state = new[] { (int)___pierceLayerMask, (int)___ignoreEnemyTrigger };
-        int staticLayers = (int)LayerMaskDefaults.Get(LMD.Environment);
+        int staticLayers = LayerMaskDefaults.Get(LMD.Environment);
         // Environment layers are removed from both masks so the marked beam passes through static
         // geometry.
-        ___pierceLayerMask &= ~(LayerMask)staticLayers;
-        ___ignoreEnemyTrigger &= ~(LayerMask)staticLayers;
+        ___pierceLayerMask &= ~staticLayers;
+        ___ignoreEnemyTrigger &= ~staticLayers;
     }
     private static void Finalizer(ref LayerMask ___pierceLayerMask, ref LayerMask ___ignoreEnemyTrigger, int[] __state)
     {

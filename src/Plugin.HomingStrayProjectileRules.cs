@@ -38,9 +38,9 @@ namespace UltraMisery
             // for the player and at the body position otherwise.
             if (___targetHandle != null && DroneTargetRules.IsLive(___targetHandle.target))
             {
-                var td = MonoSingleton<ULTRAKILL.Portal.PortalManagerV2>.Instance
+                var targetData = MonoSingleton<ULTRAKILL.Portal.PortalManagerV2>.Instance
                     .TargetTracker.CalculateData(___targetHandle);
-                position = td.target.isPlayer ? td.headPosition : td.position;
+                position = targetData.target.isPlayer ? targetData.headPosition : targetData.position;
             }
             else if (___eid.target != null && ___eid.target.isValid)
                 position = ___eid.target.headPosition;

@@ -282,7 +282,7 @@ namespace UltraMisery
                 if (Alive(current) && (current.blessed || current.puppet) &&
                     MonoSingleton<EnemyTracker>.Instance)
                 {
-                    EnemyIdentifier shell = null; float distance = float.PositiveInfinity;
+                    EnemyIdentifier nearestSupport = null; float distance = float.PositiveInfinity;
                     foreach (var enemy in MonoSingleton<EnemyTracker>.Instance.GetCurrentEnemies())
                     {
                         if (!Alive(enemy) || enemy == attacker || enemy == current ||
@@ -303,9 +303,9 @@ namespace UltraMisery
                             (enemy.transform.position - attacker.transform.position).sqrMagnitude;
                         // Keep the nearest compatible support enemy.
                         if (compatible && candidateDistance < distance)
-                        { shell = enemy; distance = candidateDistance; }
+                        { nearestSupport = enemy; distance = candidateDistance; }
                     }
-                    if (shell) priority = shell;
+                    if (nearestSupport) priority = nearestSupport;
                 }
             }
             // A new EnemyTarget is made only when the target differs, so the tracking state is not

@@ -315,9 +315,9 @@ namespace UltraMisery
             yield return null;
             var field = config.GetField("difficultyField", All).GetValue(null);
             if (field == null) yield break;
-            var index = field.GetType().GetField("internalDifficultyField", All).GetValue(field);
-            var values = (IList)index.GetType().GetField("values", All).GetValue(index);
-            if (!values.Contains(Name)) index.GetType().GetMethod("AddValue", All).Invoke(index, new object[] { Name });
+            var internalField = field.GetType().GetField("internalDifficultyField", All).GetValue(field);
+            var values = (IList)internalField.GetType().GetField("values", All).GetValue(internalField);
+            if (!values.Contains(Name)) internalField.GetType().GetMethod("AddValue", All).Invoke(internalField, new object[] { Name });
             var ui = field.GetType().GetField("currentUi", All).GetValue(field);
             // Unity's overloaded truth test skips a destroyed UI object as well as a null one.
             if (ui is UnityEngine.Object unityObject && unityObject)
@@ -673,12 +673,12 @@ namespace UltraMisery
             private static void Prefix(OutOfBounds __instance, Collider other)
             {
                 var movement = NewMovement.Instance;
-                var cheater = CheatsController.Instance;
+                var cheats = CheatsController.Instance;
                 if (!other || !other.CompareTag("Player") || !BoundaryRules.ShouldRecord(
                     UltraMiseryState.IsActive,
                     SceneHelper.IsPlayingCustom,
                     SandboxNavmesh.Instance,
-                    cheater && cheater.cheatsEnabled,
+                    cheats && cheats.cheatsEnabled,
                     movement && movement.hp > 0 && !movement.levelOver,
                     __instance.targets != AffectedSubjects.EnemiesOnly))
                     return;

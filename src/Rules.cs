@@ -33,8 +33,8 @@ namespace UltraMisery {
 					// Squaring the ratio cancels the bonus twice over: a source damage of 2
 					// against bonus damage of 4 gives 0.5, stored as 0.25. Only bonus explosions
 					// stronger than their source get a marker.
-					float current = (float)source[i].damage / (float)bonus[i].damage;
-					bonus[i].gameObject.AddComponent<UltraMiseryRocketDamageCorrection>().Factor = current * current;
+					float ratio = (float)source[i].damage / bonus[i].damage;
+					bonus[i].gameObject.AddComponent<UltraMiseryRocketDamageCorrection>().Factor = ratio * ratio;
 				}
 			}
 			return spawned;
@@ -118,7 +118,7 @@ namespace UltraMisery {
 			}
 			// True in sandbox, where soap is kept; orbs and dual-wield pickups are removed
 			// everywhere.
-			bool ordinaryProgression = IsSandboxScene(scene);
+			bool sandbox = IsSandboxScene(scene);
 			// A HashSet prevents destroying or counting the same object twice when it carries
 			// several matching components.
 			HashSet<GameObject> removals = new HashSet<GameObject>();
@@ -127,12 +127,12 @@ namespace UltraMisery {
 					removals.Add(bonus.gameObject);
 				}
 				foreach (Soap soap in root.GetComponentsInChildren<Soap>(includeInactive)) {
-					if (!ordinaryProgression) {
+					if (!sandbox) {
 						removals.Add(soap.gameObject);
 					}
 				}
 				foreach (ItemIdentifier item in root.GetComponentsInChildren<ItemIdentifier>(includeInactive)) {
-					if (!ordinaryProgression && (item.itemType == ItemType.Soap
+					if (!sandbox && (item.itemType == ItemType.Soap
 						|| item.gameObject.name.IndexOf("soap", StringComparison.OrdinalIgnoreCase) >= 0)) {
 						removals.Add(item.gameObject);
 					}
@@ -145,7 +145,7 @@ namespace UltraMisery {
 			foreach (GameObject target in removals) {
 				// Soap is checked again here so a sandbox sweep never destroys a soap-named object
 				// collected by another rule.
-				if (target && (!ordinaryProgression || !IsSoapObject(target))) {
+				if (target && (!sandbox || !IsSoapObject(target))) {
 					if (IsSoapObject(target)) {
 						Plugin.Log.LogInfo("Removed Soap pickup '" + target.name + "' from " + scene.name + ".");
 					}

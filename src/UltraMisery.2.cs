@@ -155,11 +155,11 @@ namespace UltraMisery
     }
     [HarmonyPatch(typeof(EnemyIdentifier), "Zap")]
     static class ConductedDamageBalancePatch {
-        static readonly FieldInfo source = typeof(EnemyIdentifier).GetField("afterShockSourceWeapon", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly FieldInfo AfterShockSourceWeapon = typeof(EnemyIdentifier).GetField("afterShockSourceWeapon", BindingFlags.Instance | BindingFlags.NonPublic);
         static void Prefix(EnemyIdentifier sourceEid, GameObject sourceWeapon, out bool[] __state) {
             // An explicit source weapon wins. Otherwise the afterShock source stored on the enemy
             // is used. Only scopes that apply are turned on; the others keep their current value.
-            __state = new[] { WeaponBalanceScope.CoreOrRocket, WeaponBalanceScope.Nailgun }; var weapon = sourceWeapon ? sourceWeapon : sourceEid ? (GameObject)source.GetValue(sourceEid) : null; if (weapon && weapon.GetComponent<Railcannon>()) WeaponBalanceScope.CoreOrRocket = true; if (weapon && weapon.GetComponent<Nailgun>()) WeaponBalanceScope.Nailgun = true;
+            __state = new[] { WeaponBalanceScope.CoreOrRocket, WeaponBalanceScope.Nailgun }; var weapon = sourceWeapon ? sourceWeapon : sourceEid ? (GameObject)AfterShockSourceWeapon.GetValue(sourceEid) : null; if (weapon && weapon.GetComponent<Railcannon>()) WeaponBalanceScope.CoreOrRocket = true; if (weapon && weapon.GetComponent<Nailgun>()) WeaponBalanceScope.Nailgun = true;
         }
         /// <summary>
         /// __state can be null if the prefix did not complete.

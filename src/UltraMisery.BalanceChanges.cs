@@ -192,7 +192,7 @@ namespace UltraMisery
         {
             __state = false;
             var state = States.GetOrCreateValue(__instance);
-            StainVoxelManager viscosity;
+            StainVoxelManager stainManager;
             if (
                 WeaponBalanceRules.Active &&
                 __instance.activated &&
@@ -201,7 +201,7 @@ namespace UltraMisery
                 __instance.rb &&
                 __instance.gc != null &&
                 __instance.gc.onGround &&
-                MonoSingleton<StainVoxelManager>.TryGetInstance(out viscosity)
+                MonoSingleton<StainVoxelManager>.TryGetInstance(out stainManager)
             )
             {
                 // Probes a point below the player along gravity, so walls and ceilings with oil do
@@ -210,7 +210,7 @@ namespace UltraMisery
                     __instance.transform.position + __instance.rb.GetGravityDirection() *
                     1.8333334f
                 );
-                __state = viscosity.HasProxiesAt(
+                __state = stainManager.HasProxiesAt(
                     ground,
                     3,
                     VoxelCheckingShape.Sphere,
@@ -429,10 +429,9 @@ namespace UltraMisery
 
         internal static WeaponReloadState State(Component c)
         {
-            var state = c.GetComponent<WeaponReloadState>();
             // Adds the component on first use, so the game object gains it the first time a weapon
             // is checked.
-            return state ?? c.gameObject.AddComponent<WeaponReloadState>();
+            return c.GetComponent<WeaponReloadState>() ?? c.gameObject.AddComponent<WeaponReloadState>();
         }
 
         internal static bool Ready(Component c)

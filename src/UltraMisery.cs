@@ -230,8 +230,8 @@ static class UltraMiseryEnrageAudioGate
         if (!enemy) return false;
         // Explicitly bound enemies use their bound key. Add returns false once the key has been
         // claimed, so later enemies of the same encounter stay silent.
-        if (ExplicitEncounterKeys.TryGetValue(enemy.GetInstanceID(), out int player))
-            return PlayedEncounterKeys.Add(player);
+        if (ExplicitEncounterKeys.TryGetValue(enemy.GetInstanceID(), out int boundKey))
+            return PlayedEncounterKeys.Add(boundKey);
         var activation = enemy.GetComponentInParent<ActivateNextWave>();
         int arena, key;
         if (activation)
@@ -246,8 +246,7 @@ static class UltraMiseryEnrageAudioGate
             key = enemy.transform.parent ? enemy.transform.parent.GetInstanceID() : enemy.gameObject.scene.handle;
             return PlayedEncounterKeys.Add(key);
         }
-        key = arena;
-        return PlayedEncounterKeys.Add(key);
+        return PlayedEncounterKeys.Add(arena);
     }
 }
 
@@ -554,12 +553,12 @@ static class EnemyRules
             marker.NativeEnrageApplied = true;
             native = true;
         }
-        var swm = enemy.GetComponent<GabrielBase>();
-        if (swm)
+        var gabriel = enemy.GetComponent<GabrielBase>();
+        if (gabriel)
         {
             // The enraged flag is set before EnrageNow, and only while the enemy is not yet
             // enraged, so the call is not repeated.
-            if (!swm.enraged) { swm.enraged = true; swm.EnrageNow(); }
+            if (!gabriel.enraged) { gabriel.enraged = true; gabriel.EnrageNow(); }
             marker.DirectEnrageApplied = true;
             marker.NativeEnrageApplied = true;
             native = true;
@@ -568,10 +567,10 @@ static class EnemyRules
         // state check.
         if (!marker.DirectEnrageApplied)
         {
-            var minos = enemy.GetComponent<Mass>();
-            if (minos)
+            var mass = enemy.GetComponent<Mass>();
+            if (mass)
             {
-                if (!minos.currentEnrageEffect) minos.Enrage();
+                if (!mass.currentEnrageEffect) mass.Enrage();
                 marker.DirectEnrageApplied = true;
                 marker.NativeEnrageApplied = true;
                 native = true;

@@ -151,7 +151,7 @@ namespace UltraMisery
             UltraMiseryLifeState state = enemy.GetComponent<UltraMiseryLifeState>();
             // Maximum health is taken from originalHealth when it is positive, and from current
             // health otherwise. With no Enemy component it is 0, which blocks all healing.
-            if (!state) { state = enemy.gameObject.AddComponent<UltraMiseryLifeState>(); Enemy helper = enemy.GetComponent<Enemy>(); state.MaximumHealth = helper ? helper.originalHealth > 0 ? helper.originalHealth : helper.health : 0; }
+            if (!state) { state = enemy.gameObject.AddComponent<UltraMiseryLifeState>(); Enemy body = enemy.GetComponent<Enemy>(); state.MaximumHealth = body ? body.originalHealth > 0 ? body.originalHealth : body.health : 0; }
             return state;
         }
 
@@ -161,15 +161,15 @@ namespace UltraMisery
             // The stalemate scale is applied before the cap check, so healing is scaled but never
             // goes above the recorded maximum.
             amount *= AiStalemateRules.Scale(enemy);
-            Enemy helper = enemy.GetComponent<Enemy>();
-            if (!helper || helper.health <= 0) return;
+            Enemy body = enemy.GetComponent<Enemy>();
+            if (!body || body.health <= 0) return;
             float maximum = State(enemy).MaximumHealth;
             // Healing never raises health above the maximum, and an enemy already at or above it
             // gets nothing.
-            if (maximum <= helper.health) return;
-            helper.health = Mathf.Min(maximum, helper.health + amount);
+            if (maximum <= body.health) return;
+            body.health = Mathf.Min(maximum, body.health + amount);
             // The identifier's copy of health is kept equal to the component's value.
-            enemy.health = helper.health;
+            enemy.health = body.health;
         }
 
         internal static bool CanParry(EnemyIdentifier defender, EnemyIdentifier attacker)

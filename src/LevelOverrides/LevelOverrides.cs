@@ -26,9 +26,9 @@ static class Integration
             Rules.InCustomLevel = (Func<bool>)Delegate.CreateDelegate(
                 typeof(Func<bool>), getter);
         }
-        catch (Exception toe)
+        catch (Exception exception)
         {
-            Plugin.Log.LogError("Custom level override initialization failed: " + toe);
+            Plugin.Log.LogError("Custom level override initialization failed: " + exception);
         }
     }
 
