@@ -37,7 +37,7 @@ internal static class UltraMiseryState
     }
 }
 
-[BepInPlugin("example.ultrakill.ultramisery", "UltraMisery", "0.2.8")]
+[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 [BepInDependency("com.eternalUnion.angryLevelLoader", BepInDependency.DependencyFlags.HardDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {

@@ -216,8 +216,8 @@ static class StatueEncounterRules
         foreach(MonoBehaviour decoration in mannequins) {
             if(!decoration || !IsPresentDecoration(decoration) ||
                 ConvertedDecorations.Contains(decoration.GetInstanceID())) continue;
-            // Same 32-unit reach as EncounterRadius, compared squared as 1024.
-            if(Vector3.SqrMagnitude(decoration.transform.position - player) > 32f * 32f)
+            // EncounterRadius (32 units), compared squared as 1024.
+            if(Vector3.SqrMagnitude(decoration.transform.position - player) > EncounterRadius * EncounterRadius)
                 continue;
             Vector3 aimPoint = decoration.transform.position + Vector3.up;
             // A statue hidden behind environment geometry from one unit above the player's
