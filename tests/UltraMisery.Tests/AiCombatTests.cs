@@ -7,7 +7,7 @@ using Xunit;
 
 namespace UltraMisery.Tests;
 
-// Issue 6: enemies fighting each other, lifesteal, parries and friendly fire.
+// Enemies fighting each other, lifesteal, parries and friendly fire.
 public sealed class AiCombatTests : PluginTest
 {
     private static readonly List<string> Seen = new List<string>();

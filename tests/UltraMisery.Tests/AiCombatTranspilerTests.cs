@@ -9,7 +9,7 @@ using Xunit;
 
 namespace UltraMisery.Tests;
 
-// Issue 6: the AI-combat transpilers and IL scans, which reject the stand-ins' plain bodies at start,
+// The AI-combat transpilers and IL scans, which reject the stand-ins' plain bodies at start,
 // run on instruction lists holding the sites they look for (the IL scans on the small bodies below).
 public sealed class AiCombatTranspilerTests
 {

@@ -22,7 +22,7 @@ namespace UltraMisery.Tests
     }
 
     /// <summary>
-    /// Issue 3, jobs 4-7: the forced global buffs and the other plug-ins. The health-bar guards are
+    /// The forced global buffs and the other plug-ins. The health-bar guards are
     /// checked first: the plug-in installs them once per process, so a restart does not bring them back.
     /// </summary>
     [TestCaseOrderer("UltraMisery.Tests.DeclarationOrder", "UltraMisery.Tests")]

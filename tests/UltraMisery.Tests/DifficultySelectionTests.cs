@@ -11,7 +11,7 @@ using Xunit;
 
 namespace UltraMisery.Tests
 {
-    /// <summary>Issue 3, jobs 1-3: the ULTRAMISERY button in the difficulty menu, selecting it, and the wheel over the list.</summary>
+    /// <summary>The ULTRAMISERY button in the difficulty menu, selecting it, and the wheel over the list.</summary>
     public sealed class DifficultySelectionTests : PluginTest
     {
         private static readonly List<Vector2> scrolled = new List<Vector2>();

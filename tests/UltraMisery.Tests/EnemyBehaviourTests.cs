@@ -11,7 +11,7 @@ using Xunit;
 
 namespace UltraMisery.Tests;
 
-/// <summary>Issue 5: each enemy's changed behaviour while the mode is on, run through the started plug-in.</summary>
+/// <summary>Each enemy's changed behaviour while the mode is on, run through the started plug-in.</summary>
 public sealed class EnemyBehaviourTests : PluginTest
 {
     /// <summary>The watched methods in call order, "skipped" where the plug-in skipped the body.</summary>

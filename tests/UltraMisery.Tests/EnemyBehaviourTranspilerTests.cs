@@ -9,7 +9,7 @@ using Xunit;
 
 namespace UltraMisery.Tests;
 
-/// <summary>Issue 5: the Gutterman aim transpiler's rewriting rule, on instruction lists holding its call sites.</summary>
+/// <summary>The Gutterman aim transpiler's rewriting rule, on instruction lists holding its call sites.</summary>
 public sealed class EnemyBehaviourTranspilerTests
 {
     private static readonly MethodInfo FloatRange = AccessTools.Method(typeof(UnityEngine.Random), "Range", new[] { typeof(float), typeof(float) });

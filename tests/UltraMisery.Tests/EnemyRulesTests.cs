@@ -11,7 +11,7 @@ using Body = Enemy;
 
 namespace UltraMisery.Tests;
 
-/// <summary>Issue 4: buffs and rage, clean deaths, immunities, awareness, orbs, rockets and mines.</summary>
+/// <summary>Buffs and rage, clean deaths, immunities, awareness, orbs, rockets and mines.</summary>
 public sealed class EnemyRulesTests : PluginTest
 {
     private static readonly List<(EnemyIdentifier, string)> buffs = new();

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace UltraMisery.Tests;
 
-/// <summary>Issue 4: the awareness and homing-orb transpilers, on instruction lists holding their sites.</summary>
+/// <summary>The awareness and homing-orb transpilers, on instruction lists holding their sites.</summary>
 [Collection(PluginCollection.Name)]
 public sealed class EnemyRulesTranspilerTests
 {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace UltraMisery.Tests
 {
-    /// <summary>Issue 8: secret missions, forbidden quotes, ranks, style bonuses, pickups and the 7-3 mark.</summary>
+    /// <summary>Secret missions, forbidden quotes, ranks, style bonuses, pickups and the 7-3 mark.</summary>
     public sealed class MissionRulesTests : PluginTest
     {
         private const string RedS = "<color=#FF0000>S</color>";

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace UltraMisery.Tests
 {
-    /// <summary>Issue 9: decorative statues that wake, and support enemies in arena waves.</summary>
+    /// <summary>Decorative statues that wake, and support enemies in arena waves.</summary>
     public sealed class StatueAndArenaTests : PluginTest
     {
         private const string PowerAddress = "Assets/Prefabs/Enemies/PowerWithSpawnEffect.prefab";

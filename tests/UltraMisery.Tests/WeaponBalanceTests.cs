@@ -11,7 +11,7 @@ using Xunit;
 
 namespace UltraMisery.Tests;
 
-/// <summary>Issue 7: weapon and movement balance, inverted bonuses, the cutscene attack lock.</summary>
+/// <summary>Weapon and movement balance, inverted bonuses, the cutscene attack lock.</summary>
 public sealed class WeaponBalanceTests : PluginTest
 {
     private const int Lethal = 1000000;

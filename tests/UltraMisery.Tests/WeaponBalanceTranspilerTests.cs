@@ -9,7 +9,7 @@ using Xunit;
 
 namespace UltraMisery.Tests;
 
-/// <summary>Issue 7: weapon transpilers run on instruction lists holding their sites, and the rules the rewritten code calls.</summary>
+/// <summary>Weapon transpilers run on instruction lists holding their sites, and the rules the rewritten code calls.</summary>
 public sealed class WeaponBalanceTranspilerTests : PluginTest
 {
     public WeaponBalanceTranspilerTests(PluginFixture fixture) : base(fixture) { }
