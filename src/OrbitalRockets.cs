@@ -59,8 +59,8 @@ internal static class ProvidenceNoDeathDropExplodePatch
 internal static class RankTimeAllowance
 {
     /// <summary>
-    /// Only time ranks are halved, so each time threshold is cut in two, for example a 300 second
-    /// allowance becomes 150.
+    /// Only the time checked against the time ranks is halved, so each time allowance doubles:
+    /// for example 300 seconds taken are checked as 150.
     /// </summary>
     internal static float ForEvaluation(float seconds, bool active, bool timeCategory) =>
         active && timeCategory ? seconds * 0.5f : seconds;

@@ -52,7 +52,7 @@ namespace UltraMisery
         {
             // Stalled after 12 s with no damage to the current target, or after 6 s of an
             // unreachable path with no damage for 6 s as well. Example: lastDamage 10, failedSince
-            // 11, now 17 gives 7 s of failed pathing but only 7 s since damage, so it times out;
+            // 11, now 17 gives 6 s of failed pathing and 7 s since damage, so it times out;
             // at now 16 it does not, because the path has failed for only 5 s.
             return now - lastDamage >= 12f || (failedSince >= 0f && now - failedSince >= 6f && now - lastDamage >= 6f);
         }
