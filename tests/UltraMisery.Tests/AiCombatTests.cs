@@ -34,7 +34,7 @@ public sealed class AiCombatTests : PluginTest
     private static void EnemyLoses(Enemy __instance, float multiplier) => __instance.health -= multiplier;
     private static void StepAndHit(Projectile __instance) { __instance.transform.position += Vector3.forward; __instance.Collided(precheckHit); }
 
-    private static bool InAction(Component body) => (bool)AccessTools.Field(body.GetType(), "inAction").GetValue(body);
+    private static bool InAction(Component body) => Get<bool>(body, "inAction");
     private static void Hurt(EnemyIdentifier victim, float amount) => victim.GetComponent<Enemy>().GetHurt(victim.gameObject, Vector3.zero, amount, 0f);
     private static Collider Hit(Component enemy) => enemy.GetComponent<Collider>();
     private static EnemyIdentifier E(EnemyType type, float x, float z = 0f, params Type[] scripts) => Enemy(type, new Vector3(x, 0, z), scripts);

@@ -43,8 +43,6 @@ public sealed class EnemyBehaviourTests : PluginTest
             throw new InvalidOperationException("dodge failed");
     }
 
-    private static T Get<T>(object target, string field) => (T)AccessTools.Field(target.GetType(), field).GetValue(target);
-
     /// <summary>The enemy's script with the references the game's Awake would give it; a walker stands on the ground.</summary>
     private static T Script<T>(EnemyType type, Vector3 position, params Type[] more) where T : Component
     {

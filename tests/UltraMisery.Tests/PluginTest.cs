@@ -73,6 +73,8 @@ namespace UltraMisery.Tests
 
         protected static void Set(object target, string field, object value) => AccessTools.Field(target.GetType(), field).SetValue(target, value);
 
+        protected static T Get<T>(object target, string field) => (T)AccessTools.Field(target.GetType(), field).GetValue(target);
+
         protected static void Frames(int count = 1) => Host.RunFrames(count);
 
         protected static void RunFor(float seconds) => Host.RunFor(seconds);

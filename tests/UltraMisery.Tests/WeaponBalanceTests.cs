@@ -50,7 +50,6 @@ public sealed class WeaponBalanceTests : PluginTest
         throw new InvalidOperationException("thrown inside the scope");
     }
 
-    private static object Get(object o, string field) => AccessTools.Field(o.GetType(), field).GetValue(o);
     private static GameObject Weapon(Type type) => new GameObject(type.Name, type);
     private static EnemyIdentifier Filth() => Enemy(EnemyType.Filth, Vector3.zero);
     private static Railcannon Rail(int variation) => Add<Railcannon>(r => r.variation = variation);
@@ -129,7 +128,7 @@ public sealed class WeaponBalanceTests : PluginTest
         Select(true);
         Spy(M<Shotgun>("ReadyGun"), postfix: nameof(CountReady));
         Shotgun gun = Gun(0);
-        Assert.Equal((0.25f, 1), ((float)Get(gun, "sinceEquipped"), readies));
+        Assert.Equal((0.25f, 1), (Get<float>(gun, "sinceEquipped"), readies));
         Frames(1);
         Assert.Equal(2, readies);
         foreach (Action cancel in new Action[] { gun.ShootSinks, () => gun.ShootSaw(false), gun.Pump, null })
@@ -377,7 +376,7 @@ public sealed class WeaponBalanceTests : PluginTest
         }
         Frames(1);
         Assert.Equal((50f, 100f, 100f, 100f), (speeds[mine], speeds[theirs], mine.rocketSpeed, theirs.rocketSpeed));
-        Assert.Equal((3f, 4f), ((float)Get(mine, "downpull"), (float)Get(theirs, "downpull")));
+        Assert.Equal((3f, 4f), (Get<float>(mine, "downpull"), Get<float>(theirs, "downpull")));
     }
 
     [Theory]
